@@ -1673,10 +1673,10 @@ namespace JalmeNex
             shownFor = 0f;
             endTimer = 0f;
             pr.hairInit = false;
-            pr.exploded = clock > 195.6f;
             // The start time is kept between 0 and 20 s before the end of the dance, so every show
             // runs for at least about 20 s.
             clock = Mathf.Clamp(StartAt(pr), 0f, pr.dance.Length - 20f);
+            pr.exploded = clock > 195.6f;
             // The ending begins 0.1 s before the dance runs out.
             endAt = pr.dance.Length - 0.1f;
 

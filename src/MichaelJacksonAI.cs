@@ -1306,9 +1306,9 @@ namespace JalmeNex
             else if (Time.time < poseUntil) a = Anim.Startle;
             else switch (mjState)
                 {
-                    case StStalk: a = peeking ? Anim.LeanP3 : Anim.Watch; break;
-                    case StFlee: a = age < StartleTime ? Anim.FleeP4 : Anim.FleeP5; break;
-                    case StChase: a = age < WindupTime ? Anim.ChaseP6 : Anim.ChaseP7; break;
+                    case StStalk: a = peeking ? Anim.Peek : Anim.Sneak; break;
+                    case StFlee: a = age < StartleTime ? Anim.Startle : Anim.Moonwalk; break;
+                    case StChase: a = age < WindupTime ? Anim.Windup : Anim.Dance; break;
                     default: a = Anim.Walk; break;
                 }
 

@@ -122,7 +122,7 @@ namespace JalmeNex
 		{
 			int k = I(side);
 			// Hip socket from the realized hips frame; this needs Frames to have run.
-			Vector3 hip = hipsPosM + hipsRotM * (Rig.Rest[side < 0 ? Rig.LThigh : Rig.RThigh] - Rig.Rest[Rig.Hips]);
+			Vector3 hip = hipsPosM + hipsRotM * (Rig.Rest[side < 0 ? Rig.LUpperLeg : Rig.RUpperLeg] - Rig.Rest[Rig.Hips]);
 			M.TwoBone(M.Inv(hipsRotM) * (ankleModel - hip), 0.42f, 0.4f, kneeHint,
 				out Vector3 upper, out Vector3 lower);
 			th[k] = M.FromTo(M.Down, upper);
@@ -163,8 +163,8 @@ namespace JalmeNex
 			p.rot[Rig.Head] = headRot;
 			p.rot[Rig.LUpperArm] = ua[0]; p.rot[Rig.LLowerArm] = la[0]; p.rot[Rig.LHand] = hand[0];
 			p.rot[Rig.RUpperArm] = ua[1]; p.rot[Rig.RLowerArm] = la[1]; p.rot[Rig.RHand] = hand[1];
-			p.rot[Rig.LThigh] = th[0]; p.rot[Rig.LShin] = sh[0]; p.rot[Rig.LFoot] = foot[0];
-			p.rot[Rig.RThigh] = th[1]; p.rot[Rig.RShin] = sh[1]; p.rot[Rig.RFoot] = foot[1];
+			p.rot[Rig.LUpperLeg] = th[0]; p.rot[Rig.LLowerLeg] = sh[0]; p.rot[Rig.LFoot] = foot[0];
+			p.rot[Rig.RUpperLeg] = th[1]; p.rot[Rig.RLowerLeg] = sh[1]; p.rot[Rig.RFoot] = foot[1];
 			// Only the offset is stored and the rest position added back; the root displacement is
 			// written separately.
 			p.hipsPos = Rig.Rest[Rig.Hips] + hipsOff;

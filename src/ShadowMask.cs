@@ -226,7 +226,7 @@ namespace JalmeNex
             {
                 // A brim across and along the head, and a crown above it,
                 // placed in the head's own axes.
-                var axis = q[4] * Vector3.up, lat = q[4] * Vector3.right;
+                Vector3 axis = q[4] * Vector3.up, lat = q[4] * Vector3.right;
                 var zerp = q[4] * Vector3.forward;
                 // The hat is placed from raw joint positions in the head's axes and mapped through
                 // D only at the end, so bulk scales it with the figure.

@@ -2028,7 +2028,7 @@ namespace JalmeNex
                         mode = Anim.Walk;
                         break;
                     case StDance:
-                        mode = Plugin.ScDance != null ? Anim.DanceClip : Anim.DanceProc;
+                        mode = Anim.Dance;
                         break;
                     case StGone:
                     case StRaid:
