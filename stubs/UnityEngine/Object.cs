@@ -773,7 +773,6 @@ namespace UnityEngine
             Exceptions.Clear();
             Time.time = 0f;
             Time.deltaTime = 0f;
-            Time.frameCount = 0;
         }
 
         private static List<Component> LiveComponents()
@@ -1079,7 +1078,7 @@ namespace UnityEngine
                 foreach (object e in (IList)v) nl.Add(Copy(e, map));
                 return nl;
             }
-            if (t.IsDefined(typeof(SerializableAttribute), false) && t.Namespace != "System" && !t.Namespace.StartsWith("System."))
+            if (t.IsDefined(typeof(SerializableAttribute), false) && !(t.Namespace ?? "").StartsWith("System"))
             {
                 object n = RuntimeHelpers.GetUninitializedObject(t);
                 map[v] = n;
