@@ -55,6 +55,8 @@ namespace JalmeNex.Example
             GameObject net = new GameObject("NetworkManager", typeof(NetworkManager));
             s.Network = net.GetComponent<NetworkManager>();
             GameNetworkManager gnm = net.AddComponent<GameNetworkManager>();
+            // The main menu: the network manager starts (the host) before the game scene wakes.
+            Engine.Step();
 
             new GameObject("SoundManager").AddComponent<SoundManager>().diageticMixer =
                 AudioMixer.Create("Diagetic", "Master", "SFX", "SFXNoReverb");
@@ -86,6 +88,9 @@ namespace JalmeNex.Example
             };
             GameObject ship = new GameObject("HangarShip");
             ship.transform.position = ShipSpot;
+            BoxCollider shipFloor = ship.AddComponent<BoxCollider>();
+            shipFloor.center = new Vector3(0f, -0.5f, 0f);
+            shipFloor.size = new Vector3(12f, 1f, 8f);
             s.Round.elevatorTransform = ship.transform;
             s.Round.propsContainer = new GameObject("Props").transform;
             s.Round.playerSpawnPositions = new[] { ship.transform };
@@ -103,6 +108,9 @@ namespace JalmeNex.Example
             s.Round.allPlayerScripts = new[] { s.Player, other };
             s.Round.localPlayerController = s.Player;
             gnm.localPlayerController = s.Player;
+            // The game draws the local player's camera into a texture that the HUD shows.
+            s.Player.gameplayCamera.targetTexture = new RenderTexture(860, 520, 24, RenderTextureFormat.ARGB32) { name = "PlayerScreen" };
+            HUDManager.Instance.playerScreenTexture.texture = s.Player.gameplayCamera.targetTexture;
 
             s.Scrap.Add(s.Item("Large axle", 18f, new Vector3(20f, 0.3f, 10f), false));
             s.Scrap.Add(s.Item("Gold bar", 25f, new Vector3(40f, 0.3f, 30f), false));
@@ -110,6 +118,8 @@ namespace JalmeNex.Example
 
             roundGo.SetActive(true);
             Engine.Step();
+            // The host is up: the scrap becomes network objects, as the game spawns it.
+            foreach (GrabbableObject g in s.Scrap) g.NetworkObject.Spawn();
             return s;
         }
 
@@ -160,9 +170,9 @@ namespace JalmeNex.Example
             Wall(root, "WallNorth", new Vector3(30f, 2.5f, 40.5f), new Vector3(60f, 5f, 1f));
             Wall(root, "WallWest", new Vector3(-0.5f, 2.5f, 20f), new Vector3(1f, 5f, 40f));
             Wall(root, "WallEast", new Vector3(60.5f, 2.5f, 20f), new Vector3(1f, 5f, 40f));
-            Wall(root, "Pillar1", new Vector3(15f, 2.5f, 15f), new Vector3(2f, 5f, 2f));
+            Wall(root, "Pillar1", new Vector3(10f, 2.5f, 20f), new Vector3(2f, 5f, 2f));
             Wall(root, "Pillar2", new Vector3(30f, 2.5f, 25f), new Vector3(2f, 5f, 2f));
-            Wall(root, "Pillar3", new Vector3(45f, 2.5f, 15f), new Vector3(2f, 5f, 2f));
+            Wall(root, "Pillar3", new Vector3(50f, 2.5f, 20f), new Vector3(2f, 5f, 2f));
             Wall(root, "Divider", new Vector3(30f, 2.5f, 10f), new Vector3(10f, 5f, 1f));
             for (int x = 5; x < 60; x += 10)
             {
@@ -215,6 +225,7 @@ namespace JalmeNex.Example
         private GrabbableObject Item(string name, float weight, Vector3 at, bool inShip)
         {
             GameObject go = new GameObject(name);
+            go.layer = 6; // Props: not in the floor and sight casts
             go.transform.position = at;
             go.AddComponent<NetworkObject>();
             go.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.5f);

@@ -21,7 +21,7 @@ namespace JalmeNex.Example
                 Console.WriteLine("[sound] " + src.gameObject.name + (oneShot ? " plays once: " : " plays: ") + (clip != null ? clip.name : "nothing"));
             GameScene.LoadMod(root);
             GameScene s = GameScene.Build();
-            Console.WriteLine("[host] ready: land, wait <s>, press <key>, goto <x> <y> <z>, look <x> <y> <z> | look enemy, hold <item>, hit, spawn <enemy>, status, quit");
+            Console.WriteLine("[host] ready: land, wait <s>, press <key>, goto <x> <y> <z> | goto enemy [d], look <x> <y> <z> | look enemy, hold <item>, drop, hit, stun [s], spawn <enemy>, status, quit");
             string line;
             while ((line = Console.ReadLine()) != null)
             {
@@ -57,12 +57,17 @@ namespace JalmeNex.Example
                     Engine.Step();
                     break;
                 case "goto":
-                    s.Goto(new Vector3(F(w[1]), F(w[2]), F(w[3])));
+                    // goto enemy [d]: d m (8 unless given) in front of the nearest enemy, in his view.
+                    EnemyAI ahead = s.NearestEnemy();
+                    if (s.Player.disableMoveInput) Console.WriteLine("[host] " + s.Player.playerUsername + " cannot move");
+                    else if (w[1] == "enemy" && ahead != null) s.Goto(ahead.transform.position + ahead.transform.forward * (w.Length > 2 ? F(w[2]) : 8f));
+                    else if (w[1] != "enemy") s.Goto(new Vector3(F(w[1]), F(w[2]), F(w[3])));
                     Engine.Step();
                     break;
                 case "look":
                     EnemyAI near = s.NearestEnemy();
-                    if (w[1] == "enemy" && near != null) s.Look(near.transform.position + Vector3.up * 1.5f);
+                    if (s.Player.disableLookInput) Console.WriteLine("[host] " + s.Player.playerUsername + " cannot look away");
+                    else if (w[1] == "enemy" && near != null) s.Look(near.transform.position + Vector3.up * 1.5f);
                     else if (w[1] != "enemy") s.Look(new Vector3(F(w[1]), F(w[2]), F(w[3])));
                     Engine.Step();
                     break;
@@ -70,9 +75,22 @@ namespace JalmeNex.Example
                     Console.WriteLine(s.Hold(rest) != null ? "[host] holding " + rest : "[host] no " + rest + " to pick up");
                     Engine.Step();
                     break;
+                case "drop":
+                    GrabbableObject held = s.Player.currentlyHeldObjectServer;
+                    s.Player.DiscardHeldObject();
+                    Console.WriteLine(held != null ? "[host] dropped " + held.itemProperties.itemName : "[host] nothing in hand");
+                    Engine.Step();
+                    break;
                 case "hit":
                     EnemyAI hit = s.Hit();
                     Console.WriteLine(hit != null ? "[host] hit " + hit.enemyType.enemyName + " (HP " + hit.enemyHP + ")" : "[host] nothing in reach");
+                    Engine.Step();
+                    break;
+                case "stun":
+                    // What a stun grenade does to the nearest enemy: stunned for s seconds (1 unless given).
+                    EnemyAI stunned = s.NearestEnemy();
+                    if (stunned != null) stunned.stunNormalizedTimer = w.Length > 1 ? F(w[1]) : 1f;
+                    Console.WriteLine(stunned != null ? "[host] stunned " + stunned.enemyType.enemyName : "[host] no enemy to stun");
                     Engine.Step();
                     break;
                 case "spawn":
@@ -100,6 +118,16 @@ namespace JalmeNex.Example
             {
                 Console.WriteLine("[status] " + e.enemyType.enemyName + " at " + e.transform.position + " HP " + e.enemyHP
                                   + (e.isEnemyDead ? " dead" : "") + " state " + e.currentBehaviourStateIndex);
+                MJAnimator anim = e.GetComponent<MJAnimator>();
+                if (e is MichaelJacksonAI mj && anim != null)
+                {
+                    // What is seen of him: his pose, the lean out of cover, where his head turns, his eyes.
+                    MaterialPropertyBlock eyes = new MaterialPropertyBlock();
+                    e.GetComponentInChildren<SkinnedMeshRenderer>().GetPropertyBlock(eyes, 1);
+                    Console.WriteLine("[status] " + e.enemyType.enemyName + " " + anim.Mode + (mj.Peeking ? " leaning " + mj.LeanWorld : "")
+                                      + (anim.lookTarget != null ? ", head follows " + anim.lookTarget.GetComponentInParent<PlayerControllerB>().playerUsername + "'s camera" : "")
+                                      + ", eye glow " + eyes.GetColor("_EmissiveColor").r.ToString("0.##") + ", speed " + e.agent.speed.ToString("0.##"));
+                }
             }
             foreach (GrabbableObject g in s.Scrap)
             {

@@ -1,5 +1,9 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using BepInEx.Bootstrap;
 using JalmeNex.Example;
 using UnityEngine;
@@ -24,6 +28,7 @@ namespace JalmeNex.Tests
         public static void LoadMod(string root, string config = null)
         {
             Engine.Reset();
+            FreshStatics();
             BepInEx.Logging.Logger.Lines.Clear();
             Chainloader.PluginInfos.Clear();
             Chainloader.Plugins.Clear();
@@ -34,6 +39,39 @@ namespace JalmeNex.Tests
                 File.WriteAllText(Path.Combine(dir, "JalmeNex.cfg"), config);
             }
             GameScene.LoadMod(root);
+        }
+
+        // The mod's static state as a new process has it (its built prefabs, registrations, sounds),
+        // put back before each load: the objects it kept died with the last scene.
+        private static List<(FieldInfo field, object value, object[] items)> fresh;
+
+        private static void FreshStatics()
+        {
+            if (fresh == null)
+            {
+                fresh = new List<(FieldInfo, object, object[])>();
+                foreach (Type t in typeof(Plugin).Assembly.GetTypes())
+                {
+                    if (t.ContainsGenericParameters) continue;
+                    RuntimeHelpers.RunClassConstructor(t.TypeHandle);
+                    foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        if (f.IsLiteral) continue;
+                        object v = f.GetValue(null);
+                        fresh.Add((f, v, v is IList l ? new ArrayList(l).ToArray() : null));
+                    }
+                }
+            }
+            foreach ((FieldInfo f, object v, object[] items) in fresh)
+            {
+                if (!f.IsInitOnly) f.SetValue(null, v);
+                if (v is Array a) Array.Copy(items, a, items.Length);
+                else if (v is IList l)
+                {
+                    l.Clear();
+                    foreach (object o in items) l.Add(o);
+                }
+            }
         }
 
         public static GameScene Start(string config = null)

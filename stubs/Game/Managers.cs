@@ -192,6 +192,7 @@ public class HUDManager : NetworkBehaviour
         if (chatText == null)
         {
             chatText = Part<TextMeshProUGUI>("ChatText");
+            chatText.font = ScriptableObject.CreateInstance<TMP_FontAsset>();
         }
     }
 

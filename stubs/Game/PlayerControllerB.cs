@@ -183,6 +183,11 @@ namespace GameNetcodeStuff
             {
                 return;
             }
+            // What was in hand goes into its slot (pocketed).
+            if (currentlyHeldObjectServer != null)
+            {
+                currentlyHeldObjectServer.isPocketed = true;
+            }
             ItemSlots[slot] = item;
             item.isHeld = true;
             item.isPocketed = false;
@@ -193,6 +198,23 @@ namespace GameNetcodeStuff
             currentlyHeldObjectServer = item;
             isHoldingObject = true;
             carryWeight += (item.itemProperties != null ? item.itemProperties.weight : 1f) - 1f;
+        }
+
+        // The player drops what is in hand; it falls to the floor below.
+        public void DiscardHeldObject()
+        {
+            GrabbableObject item = currentlyHeldObjectServer;
+            int slot = Array.IndexOf(ItemSlots, item);
+            if (item == null || slot < 0)
+            {
+                return;
+            }
+            ItemSlots[slot] = null;
+            currentlyHeldObject = null;
+            currentlyHeldObjectServer = null;
+            isHoldingObject = false;
+            carryWeight = Mathf.Max(1f, carryWeight - ((item.itemProperties != null ? item.itemProperties.weight : 1f) - 1f));
+            item.DiscardItem();
         }
     }
 }

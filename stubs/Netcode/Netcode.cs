@@ -1,6 +1,8 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode: NetworkManager, NetworkObject,
 // NetworkBehaviour, named messages, FastBufferWriter/Reader) and Unity.Collections.Allocator:
 // every peer lives in this process; a message is handed to the receivers' handlers at once.
+// A client peer gets its own instance of each spawned object made from a registered network
+// prefab (as a real client instantiates it); other spawned objects (scene objects) are shared.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -39,7 +41,8 @@ namespace Unity.Netcode
         // Listening managers in this process: the host and its clients.
         internal static readonly List<NetworkManager> Peers = new List<NetworkManager>();
 
-        // The manager of "this" process; the host may switch it to play a client.
+        // The manager of "this" process (the host); set to the receiving peer while a message is
+        // handled, and by a test that plays a client.
         public static NetworkManager Singleton { get; set; }
 
         public ulong LocalClientId { get; private set; }
@@ -87,28 +90,54 @@ namespace Unity.Netcode
             LocalClientId = ServerClientId;
             IsServer = IsHost = IsClient = IsListening = true;
             Listen();
+            Singleton = this;
             return true;
         }
 
-        // A client peer in the same process; it sees the objects the host has spawned.
+        // A client peer in the same process (Singleton stays the host's): it has the host's network
+        // prefabs and joins late, getting the objects the host has spawned.
         public bool StartClient(ulong clientId = 1)
         {
             LocalClientId = clientId;
             IsServer = IsHost = false;
             IsClient = IsListening = true;
             Listen();
+            if (Singleton == null) Singleton = this;
             NetworkManager host = Peers.Find(p => p.IsServer);
             if (host != null)
             {
-                foreach (var kv in host.SpawnManager.SpawnedObjects) SpawnManager.SpawnedObjects[kv.Key] = kv.Value;
+                foreach (GameObject prefab in host.NetworkPrefabs) AddNetworkPrefab(prefab);
+                foreach (NetworkObject no in new List<NetworkObject>(host.SpawnManager.SpawnedObjects.Values)) Replicate(no);
             }
             return true;
         }
 
         private void Listen()
         {
+            Peers.RemoveAll(p => p == null);
             if (!Peers.Contains(this)) Peers.Add(this);
-            Singleton = this;
+        }
+
+        // A client's side of a host's spawn: its own instance of the registered prefab with the
+        // same id (matched by GlobalObjectIdHash), else the host's object itself.
+        internal void Replicate(NetworkObject original)
+        {
+            NetworkObject no = original;
+            GameObject prefab = NetworkPrefabs.Find(p => p != null && p.GetComponent<NetworkObject>() != null
+                && p.GetComponent<NetworkObject>().GlobalObjectIdHash != 0
+                && p.GetComponent<NetworkObject>().GlobalObjectIdHash == original.GlobalObjectIdHash);
+            if (prefab != null)
+            {
+                no = Instantiate(prefab, original.transform.position, original.transform.rotation).GetComponent<NetworkObject>();
+                no.NetworkObjectId = original.NetworkObjectId;
+                no.spawned = true;
+                no.Manager = this;
+            }
+            SpawnManager.SpawnedObjects[original.NetworkObjectId] = no;
+            if (no != original)
+            {
+                foreach (NetworkBehaviour b in no.GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
+            }
         }
     }
 
@@ -309,7 +338,22 @@ namespace Unity.Netcode
         public uint GlobalObjectIdHash;
 
         public ulong NetworkObjectId { get; internal set; }
-        public bool IsSpawned { get; internal set; }
+
+        // The peer this instance lives on (set when spawned), and whether it is spawned there.
+        internal NetworkManager Manager;
+        internal bool spawned;
+
+        // Spawned as seen from the current peer (Singleton): its table holds this instance.
+        public bool IsSpawned
+        {
+            get
+            {
+                NetworkManager nm = NetworkManager.Singleton;
+                if (!spawned) return false;
+                if (nm == null) return true;
+                return nm.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out NetworkObject o) && ReferenceEquals(o, this);
+            }
+        }
 
         public void Spawn(bool destroyWithScene = false)
         {
@@ -317,37 +361,56 @@ namespace Unity.Netcode
             if (nm == null || !nm.IsServer) throw new InvalidOperationException("Only the server can spawn network objects.");
             if (IsSpawned) throw new InvalidOperationException("Object is already spawned.");
             NetworkObjectId = nm.nextObjectId++;
-            IsSpawned = true;
-            foreach (NetworkManager peer in NetworkManager.Peers) peer.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
+            spawned = true;
+            Manager = nm;
+            nm.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
             foreach (NetworkBehaviour b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkSpawn();
+            foreach (NetworkManager peer in NetworkManager.Peers.ToArray())
+            {
+                if (peer != nm && peer.IsListening) peer.Replicate(this);
+            }
         }
 
         public void Despawn(bool destroy = true)
         {
-            if (!IsSpawned) return;
+            if (!spawned) return;
             Unregister();
             foreach (NetworkBehaviour b in GetComponentsInChildren<NetworkBehaviour>(true)) b.OnNetworkDespawn();
             if (destroy) Destroy(gameObject);
         }
 
+        // Removes this instance from every peer; a host's object takes the clients' instances with it.
         private void Unregister()
         {
-            IsSpawned = false;
-            foreach (NetworkManager peer in NetworkManager.Peers) peer.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
+            spawned = false;
+            foreach (NetworkManager peer in NetworkManager.Peers.ToArray())
+            {
+                if (!peer.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out NetworkObject o)) continue;
+                if (ReferenceEquals(o, this)) peer.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
+                else if (Manager != null && Manager.IsServer && o.Manager == peer) o.Despawn();
+            }
         }
 
         void OnDestroy()
         {
-            if (IsSpawned) Unregister();
+            if (spawned) Unregister();
         }
     }
 
     public class NetworkBehaviour : MonoBehaviour
     {
-        public NetworkManager NetworkManager { get { return NetworkManager.Singleton; } }
-        public bool IsServer { get { return NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer; } }
-        public bool IsHost { get { return NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost; } }
-        public bool IsClient { get { return NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient; } }
+        // The peer of this object's instance (a client's own copy has the client), else Singleton.
+        public NetworkManager NetworkManager
+        {
+            get
+            {
+                NetworkObject no = NetworkObject;
+                return no != null && no.Manager != null ? no.Manager : NetworkManager.Singleton;
+            }
+        }
+        public bool IsServer { get { NetworkManager nm = NetworkManager; return nm != null && nm.IsServer; } }
+        public bool IsHost { get { NetworkManager nm = NetworkManager; return nm != null && nm.IsHost; } }
+        public bool IsClient { get { NetworkManager nm = NetworkManager; return nm != null && nm.IsClient; } }
         public bool IsOwner { get { return IsServer; } }
         public NetworkObject NetworkObject { get { return GetComponentInParent<NetworkObject>(); } }
         public bool IsSpawned { get { NetworkObject no = NetworkObject; return no != null && no.IsSpawned; } }

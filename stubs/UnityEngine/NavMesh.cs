@@ -1,6 +1,8 @@
 // Stand-in for Unity's navigation (UnityEngine.AI.NavMesh, NavMeshAgent, NavMeshPath): the whole
-// world is walkable; an agent walks straight to its destination at its speed.
+// world is walkable but for the walls (tall boxes on the Room and Colliders layers); a path bends
+// round their corners and an agent walks it at its speed.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine.AI
 {
@@ -33,10 +35,121 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
-        // Every point is on the mesh: the nearest point is the point itself.
+        // The nearest point on the mesh: the point itself, or out of the walls it stands in.
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, normal = Vector3.up, mask = 1, hit = true };
+            Vector3 p = Walls.Out(Walls.Around(sourcePosition.y, 0.5f), sourcePosition);
+            float d = Vector3.Distance(p, sourcePosition);
+            hit = new NavMeshHit { position = p, normal = Vector3.up, distance = d, mask = 1, hit = d <= maxDistance };
+            return hit.hit;
+        }
+    }
+
+    // Shortest way round the walls: from corner to corner of the walls, each grown by the
+    // walker's radius (the mesh keeps that far from them). A start or goal in a wall is moved out.
+    internal static class Walls
+    {
+        private const int Layers = (1 << 8) | (1 << 11);
+
+        // The walls (seen from above, grown by radius) a walker at height y meets.
+        public static List<Rect> Around(float y, float radius)
+        {
+            List<Rect> walls = new List<Rect>();
+            foreach (BoxCollider c in Object.FindObjectsOfType<BoxCollider>())
+            {
+                if (c == null || !c.enabled || c.isTrigger || !c.gameObject.activeInHierarchy) continue;
+                if ((Layers & (1 << c.gameObject.layer)) == 0) continue;
+                Bounds b = c.bounds;
+                // Only what stands in a walker's way, from knee to head height.
+                if (b.max.y < y + 0.5f || b.min.y > y + 1.8f) continue;
+                walls.Add(new Rect(b.min.x - radius, b.min.z - radius, b.size.x + 2f * radius, b.size.z + 2f * radius));
+            }
+            return walls;
+        }
+
+        // The nearest point out of every wall.
+        public static Vector3 Out(List<Rect> walls, Vector3 p)
+        {
+            for (int k = 0; k < 4; k++)
+            {
+                Rect r = walls.Find(w => In(w, p));
+                if (r.width <= 0f) break;
+                float[] gaps = { p.x - r.xMin, r.xMax - p.x, p.z - r.yMin, r.yMax - p.z };
+                int i = Array.IndexOf(gaps, Mathf.Min(gaps));
+                if (i == 0) p.x = r.xMin - 0.02f;
+                else if (i == 1) p.x = r.xMax + 0.02f;
+                else if (i == 2) p.z = r.yMin - 0.02f;
+                else p.z = r.yMax + 0.02f;
+            }
+            return p;
+        }
+
+        public static Vector3[] Route(Vector3 from, Vector3 to, float radius)
+        {
+            List<Rect> walls = Around(from.y, radius);
+            Vector3 start = Out(walls, from);
+            to = Out(walls, to);
+            // A walker standing in a wall's margin first steps out of it.
+            List<Vector3> nodes = new List<Vector3> { start, to };
+            foreach (Rect r in walls)
+            {
+                for (int i = 0; i < 4; i++)
+                {
+                    Vector3 p = new Vector3((i & 1) == 0 ? r.xMin - 0.02f : r.xMax + 0.02f, from.y, (i & 2) == 0 ? r.yMin - 0.02f : r.yMax + 0.02f);
+                    if (!walls.Exists(w => In(w, p))) nodes.Add(p);
+                }
+            }
+            // Dijkstra from the start (0) to the goal (1).
+            int n = nodes.Count;
+            float[] dist = new float[n];
+            int[] prev = new int[n];
+            bool[] done = new bool[n];
+            for (int i = 0; i < n; i++) { dist[i] = float.MaxValue; prev[i] = -1; }
+            dist[0] = 0f;
+            while (true)
+            {
+                int u = -1;
+                for (int i = 0; i < n; i++) if (!done[i] && dist[i] < float.MaxValue && (u < 0 || dist[i] < dist[u])) u = i;
+                if (u < 0 || u == 1) break;
+                done[u] = true;
+                for (int v = 0; v < n; v++)
+                {
+                    if (done[v]) continue;
+                    float d = dist[u] + Vector3.Distance(nodes[u], nodes[v]);
+                    if (d < dist[v] && !walls.Exists(w => Crosses(w, nodes[u], nodes[v]))) { dist[v] = d; prev[v] = u; }
+                }
+            }
+            // No way round: straight there.
+            if (prev[1] < 0) return new[] { from, to };
+            List<Vector3> path = new List<Vector3>();
+            for (int i = 1; i >= 0; i = prev[i]) path.Insert(0, nodes[i]);
+            if (start != from) path.Insert(0, from);
+            return path.ToArray();
+        }
+
+        private static bool In(Rect r, Vector3 p)
+        {
+            return p.x > r.xMin && p.x < r.xMax && p.z > r.yMin && p.z < r.yMax;
+        }
+
+        // Whether the segment a-b passes through the inside of r (seen from above).
+        private static bool Crosses(Rect r, Vector3 a, Vector3 b)
+        {
+            float t0 = 0f, t1 = 1f;
+            float[] o = { a.x, a.z }, d = { b.x - a.x, b.z - a.z }, lo = { r.xMin, r.yMin }, hi = { r.xMax, r.yMax };
+            for (int i = 0; i < 2; i++)
+            {
+                if (Math.Abs(d[i]) < 1e-6f)
+                {
+                    if (o[i] <= lo[i] || o[i] >= hi[i]) return false;
+                    continue;
+                }
+                float u0 = (lo[i] - o[i]) / d[i], u1 = (hi[i] - o[i]) / d[i];
+                if (u0 > u1) { float t = u0; u0 = u1; u1 = t; }
+                t0 = Math.Max(t0, u0);
+                t1 = Math.Min(t1, u1);
+                if (t1 - t0 <= 1e-4f) return false;
+            }
             return true;
         }
     }
@@ -83,6 +196,8 @@ namespace UnityEngine.AI
 
         private Vector3 dest;
         private Vector3 next;
+        private Vector3[] route = new Vector3[0];
+        private int leg;
 
         public Vector3 destination
         {
@@ -98,7 +213,13 @@ namespace UnityEngine.AI
 
         public float remainingDistance
         {
-            get { return hasPath ? Vector3.Distance(transform.position, dest) : 0f; }
+            get
+            {
+                if (!hasPath) return 0f;
+                float d = Vector3.Distance(transform.position, route[leg]);
+                for (int i = leg + 1; i < route.Length; i++) d += Vector3.Distance(route[i - 1], route[i]);
+                return d;
+            }
         }
 
         public bool SetDestination(Vector3 target)
@@ -106,6 +227,8 @@ namespace UnityEngine.AI
             if (!isOnNavMesh) return false;
             dest = target;
             next = transform.position;
+            route = Walls.Route(transform.position, target, radius);
+            leg = 1;
             hasPath = true;
             return true;
         }
@@ -124,17 +247,17 @@ namespace UnityEngine.AI
             return true;
         }
 
-        // The straight path from the agent to the target.
+        // The path from the agent round the walls to the target.
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)
         {
             path.ClearCorners();
             if (!isOnNavMesh) return false;
-            path.corners = new Vector3[] { transform.position, targetPosition };
+            path.corners = Walls.Route(transform.position, targetPosition, radius);
             path.status = NavMeshPathStatus.PathComplete;
             return true;
         }
 
-        // Walks straight toward the destination, stopping at stoppingDistance.
+        // Walks the path corner by corner, stopping at stoppingDistance from the destination.
         void Update()
         {
             if (!hasPath || isStopped)
@@ -144,9 +267,14 @@ namespace UnityEngine.AI
             }
             float dt = Time.deltaTime;
             Vector3 pos = transform.position;
-            Vector3 to = dest - pos;
+            while (leg < route.Length - 1 && Vector3.Distance(pos, route[leg]) < Mathf.Max(0.05f, speed * dt))
+            {
+                leg++;
+            }
+            bool last = leg >= route.Length - 1;
+            Vector3 to = route[leg] - pos;
             float dist = to.magnitude;
-            float left = dist - stoppingDistance;
+            float left = dist - (last ? stoppingDistance : 0f);
             if (left <= 1e-4f || dt <= 0f)
             {
                 velocity = Vector3.zero;
