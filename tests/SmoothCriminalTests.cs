@@ -81,6 +81,7 @@ namespace JalmeNex.Tests
             MJAnimator anim = ai.GetComponent<MJAnimator>();
             Engine.Step();
             Assert.Equal(Anim.Dance, anim.Mode);
+            Assert.NotNull(anim.clip);
             Assert.Same(Plugin.ScDance, anim.clip);
             Assert.True(anim.danceTime >= 3f);
 
@@ -108,6 +109,39 @@ namespace JalmeNex.Tests
             Assert.True(Vector3.Distance(left, ai.transform.position) > 10f);
             Assert.True(axle.isHeldByEnemy);
             Assert.Contains("Smooth Criminal -> Gone", TestGame.Log);
+        }
+
+        [Fact]
+        public void APlayerWhoDroppedHisThingsIsRobbedOfThemAnyway()
+        {
+            GameScene s = Landed();
+            GrabbableObject axle = s.Hold("axle");
+            SmoothCriminalAI ai = Spawn(s);
+            Assert.True(RunUntil(() => ai.ScState == SmoothCriminalAI.StChase, 60f));
+            s.Player.DiscardHeldObject();
+            s.Goto(new Vector3(14f, 0f, 6f));
+            Assert.True(RunUntil(() => ai.ScState != SmoothCriminalAI.StChase, 30f));
+            Assert.Equal(SmoothCriminalAI.StDance, ai.ScState);
+            Assert.True(axle.isHeldByEnemy);
+            Assert.Equal(80, s.Player.health);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AHitWhileHeDancesMakesHimDropTheFreshLoot(bool hitDrops)
+        {
+            GameScene s = Landed("HitMakesHimDrop = " + hitDrops.ToString().ToLower() + "\n");
+            GrabbableObject axle = s.Hold("axle");
+            SmoothCriminalAI ai = Spawn(s);
+            Assert.True(RunUntil(() => ai.ScState == SmoothCriminalAI.StDance, 60f));
+            Engine.Run(1f);
+            s.Look(ai.transform.position + Vector3.up * 1.5f);
+            Assert.Same(ai, s.Hit());
+            Assert.Equal(SmoothCriminalAI.StGone, ai.ScState);
+            Engine.Run(1f);
+            Assert.Equal(!hitDrops, axle.isHeldByEnemy);
+            Assert.Equal(hitDrops, axle.grabbable);
         }
 
         [Theory]
@@ -164,9 +198,10 @@ namespace JalmeNex.Tests
             s.Player.health = 25;
             SmoothCriminalAI ai = Spawn(s);
             Assert.True(RunUntil(() => ai.ScState == SmoothCriminalAI.StDance, 60f));
-            // With the show on MJShow.Begin(p, push, 1) runs; the plain killing damage is the fallback.
-            Assert.True(showOn ? MJShow.Active || s.Player.isPlayerDead : s.Player.isPlayerDead);
-            Assert.Equal(showOn && MJShow.Active, TestGame.Log.Contains("Smooth Criminal stage show started for Player."));
+            // With the show on MJShow.Begin(p, push, 1) takes him; with it off the hit kills.
+            Assert.Equal(showOn, MJShow.Active);
+            Assert.Equal(!showOn, s.Player.isPlayerDead);
+            Assert.Equal(showOn, TestGame.Log.Contains("Smooth Criminal stage show started for Player."));
             if (!showOn) Assert.Equal(CauseOfDeath.Bludgeoning, s.Player.causeOfDeath);
         }
 
