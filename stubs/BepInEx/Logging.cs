@@ -8,7 +8,6 @@ namespace BepInEx.Logging
     {
         // Every line logged so far, e.g. "[Info   :  JalmeNex] text".
         public static readonly List<string> Lines = new List<string>();
-        public static event Action<string> LineLogged;
 
         internal static readonly ManualLogSource Internal = new ManualLogSource("BepInEx");
 
@@ -21,7 +20,6 @@ namespace BepInEx.Logging
                 Lines.Add(line);
                 Console.Out.WriteLine(line);
             }
-            LineLogged?.Invoke(line);
         }
     }
 
@@ -38,6 +36,5 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Logger.Write("Warning", SourceName, data);
         public void LogMessage(object data) => Logger.Write("Message", SourceName, data);
         public void LogInfo(object data) => Logger.Write("Info", SourceName, data);
-        public void LogDebug(object data) => Logger.Write("Debug", SourceName, data);
     }
 }

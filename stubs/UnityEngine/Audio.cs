@@ -39,14 +39,6 @@ namespace UnityEngine
             for (int i = 0; i < data.Length; i++) buffer[(start + i) % buffer.Length] = data[i];
             return true;
         }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || buffer.Length == 0) return false;
-            int start = offsetSamples * channels;
-            for (int i = 0; i < data.Length; i++) data[i] = buffer[(start + i) % buffer.Length];
-            return true;
-        }
     }
 
     public class AudioListener : Behaviour

@@ -2,15 +2,12 @@
 // Mathf, Random, Bounds, Rect, Keyframe, AnimationCurve, LayerMask): plain value types computed as
 // Unity does (left-handed, +Z forward, Euler order Z then X then Y).
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 
 namespace UnityEngine
 {
     public struct Vector2 : IEquatable<Vector2>
     {
-        public const float kEpsilon = 0.00001f;
-
         public float x;
         public float y;
 
@@ -21,83 +18,10 @@ namespace UnityEngine
         }
 
         public static Vector2 zero => new Vector2(0f, 0f);
-        public static Vector2 one => new Vector2(1f, 1f);
-        public static Vector2 up => new Vector2(0f, 1f);
-        public static Vector2 down => new Vector2(0f, -1f);
-        public static Vector2 left => new Vector2(-1f, 0f);
-        public static Vector2 right => new Vector2(1f, 0f);
 
-        public float this[int index]
-        {
-            get
-            {
-                switch (index)
-                {
-                    case 0: return x;
-                    case 1: return y;
-                    default: throw new IndexOutOfRangeException("Invalid Vector2 index!");
-                }
-            }
-            set
-            {
-                switch (index)
-                {
-                    case 0: x = value; break;
-                    case 1: y = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid Vector2 index!");
-                }
-            }
-        }
-
-        public float magnitude => (float)Math.Sqrt(x * x + y * y);
         public float sqrMagnitude => x * x + y * y;
 
-        public Vector2 normalized
-        {
-            get
-            {
-                Vector2 v = this;
-                v.Normalize();
-                return v;
-            }
-        }
-
-        public void Normalize()
-        {
-            float m = magnitude;
-            this = m > kEpsilon ? this / m : zero;
-        }
-
-        public void Set(float newX, float newY)
-        {
-            x = newX;
-            y = newY;
-        }
-
-        public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-        public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-        }
-        public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-        public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
-        public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-
-        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-        public static Vector2 operator *(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-        public static Vector2 operator /(Vector2 a, Vector2 b) => new Vector2(a.x / b.x, a.y / b.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < kEpsilon * kEpsilon;
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-
-        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
 
         public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
         public override bool Equals(object other) => other is Vector2 v && Equals(v);
@@ -126,23 +50,13 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public Vector3(float x, float y)
-        {
-            this.x = x;
-            this.y = y;
-            z = 0f;
-        }
-
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
         public static Vector3 down => new Vector3(0f, -1f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 back => new Vector3(0f, 0f, -1f);
-        public static Vector3 positiveInfinity => new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-        public static Vector3 negativeInfinity => new Vector3(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
 
         public float this[int index]
         {
@@ -172,33 +86,12 @@ namespace UnityEngine
         public float sqrMagnitude => x * x + y * y + z * z;
         public Vector3 normalized => Normalize(this);
 
-        public void Normalize()
-        {
-            this = Normalize(this);
-        }
-
-        public void Set(float newX, float newY, float newZ)
-        {
-            x = newX;
-            y = newY;
-            z = newZ;
-        }
-
-        public void Scale(Vector3 scale)
-        {
-            x *= scale.x;
-            y *= scale.y;
-            z *= scale.z;
-        }
-
         public static Vector3 Normalize(Vector3 value)
         {
             float m = value.magnitude;
             return m > kEpsilon ? value / m : zero;
         }
 
-        public static float Magnitude(Vector3 v) => v.magnitude;
-        public static float SqrMagnitude(Vector3 v) => v.sqrMagnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
         public static Vector3 Cross(Vector3 a, Vector3 b)
@@ -218,57 +111,11 @@ namespace UnityEngine
             return (float)Math.Acos(dot) * Mathf.Rad2Deg;
         }
 
-        public static float SignedAngle(Vector3 from, Vector3 to, Vector3 axis)
-        {
-            float angle = Angle(from, to);
-            Vector3 c = Cross(from, to);
-            return Dot(axis, c) < 0f ? -angle : angle;
-        }
-
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
 
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t)
         {
             return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-        }
-
-        public static Vector3 MoveTowards(Vector3 current, Vector3 target, float maxDistanceDelta)
-        {
-            Vector3 d = target - current;
-            float sq = d.sqrMagnitude;
-            if (sq == 0f || (maxDistanceDelta >= 0f && sq <= maxDistanceDelta * maxDistanceDelta))
-                return target;
-            float dist = (float)Math.Sqrt(sq);
-            return current + d / dist * maxDistanceDelta;
-        }
-
-        public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
-        {
-            float sq = vector.sqrMagnitude;
-            if (sq > maxLength * maxLength)
-                return vector / (float)Math.Sqrt(sq) * maxLength;
-            return vector;
-        }
-
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-        {
-            float sq = Dot(onNormal, onNormal);
-            if (sq < Mathf.Epsilon)
-                return zero;
-            return onNormal * (Dot(vector, onNormal) / sq);
-        }
-
-        public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
-        {
-            float sq = Dot(planeNormal, planeNormal);
-            if (sq < Mathf.Epsilon)
-                return vector;
-            return vector - planeNormal * (Dot(vector, planeNormal) / sq);
-        }
-
-        public static Vector3 Reflect(Vector3 inDirection, Vector3 inNormal)
-        {
-            return inDirection - 2f * Dot(inNormal, inDirection) * inNormal;
         }
 
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
@@ -279,7 +126,6 @@ namespace UnityEngine
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
 
         // Unity's tolerance: equal when the difference is shorter than 1e-5.
@@ -299,8 +145,6 @@ namespace UnityEngine
 
     public struct Vector4 : IEquatable<Vector4>
     {
-        public const float kEpsilon = 0.00001f;
-
         public float x;
         public float y;
         public float z;
@@ -313,76 +157,6 @@ namespace UnityEngine
             this.z = z;
             this.w = w;
         }
-
-        public Vector4(float x, float y, float z)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-            w = 0f;
-        }
-
-        public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-        public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
-
-        public float this[int index]
-        {
-            get
-            {
-                switch (index)
-                {
-                    case 0: return x;
-                    case 1: return y;
-                    case 2: return z;
-                    case 3: return w;
-                    default: throw new IndexOutOfRangeException("Invalid Vector4 index!");
-                }
-            }
-            set
-            {
-                switch (index)
-                {
-                    case 0: x = value; break;
-                    case 1: y = value; break;
-                    case 2: z = value; break;
-                    case 3: w = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid Vector4 index!");
-                }
-            }
-        }
-
-        public float magnitude => (float)Math.Sqrt(Dot(this, this));
-        public float sqrMagnitude => Dot(this, this);
-
-        public Vector4 normalized
-        {
-            get
-            {
-                float m = magnitude;
-                return m > kEpsilon ? this / m : zero;
-            }
-        }
-
-        public static float Dot(Vector4 a, Vector4 b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-        public static Vector4 Lerp(Vector4 a, Vector4 b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            return a + (b - a) * t;
-        }
-
-        public static Vector4 operator +(Vector4 a, Vector4 b) => new Vector4(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
-        public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-        public static Vector4 operator -(Vector4 a) => new Vector4(-a.x, -a.y, -a.z, -a.w);
-        public static Vector4 operator *(Vector4 a, float d) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-        public static Vector4 operator *(float d, Vector4 a) => new Vector4(a.x * d, a.y * d, a.z * d, a.w * d);
-        public static Vector4 operator /(Vector4 a, float d) => new Vector4(a.x / d, a.y / d, a.z / d, a.w / d);
-        public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < kEpsilon * kEpsilon;
-        public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
-
-        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
-        public static implicit operator Vector3(Vector4 v) => new Vector3(v.x, v.y, v.z);
-        public static implicit operator Vector4(Vector2 v) => new Vector4(v.x, v.y, 0f, 0f);
-        public static implicit operator Vector2(Vector4 v) => new Vector2(v.x, v.y);
 
         public bool Equals(Vector4 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
         public override bool Equals(object other) => other is Vector4 v && Equals(v);
@@ -413,14 +187,6 @@ namespace UnityEngine
         }
 
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
-
-        public void Set(float newX, float newY, float newZ, float newW)
-        {
-            x = newX;
-            y = newY;
-            z = newZ;
-            w = newW;
-        }
 
         // Degrees, each in 0..360, for the Z-then-X-then-Y order.
         public Vector3 eulerAngles
@@ -482,13 +248,6 @@ namespace UnityEngine
             return f == 0f ? 0f : f;
         }
 
-        public Quaternion normalized => Normalize(this);
-
-        public void Normalize()
-        {
-            this = Normalize(this);
-        }
-
         public static Quaternion Normalize(Quaternion q)
         {
             float m = (float)Math.Sqrt(Dot(q, q));
@@ -507,16 +266,6 @@ namespace UnityEngine
             double half = angle * Mathf.Deg2Rad * 0.5;
             float s = (float)Math.Sin(half);
             return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(half));
-        }
-
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            Quaternion q = Normalize(this);
-            if (q.w < 0f)
-                q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-            angle = 2f * (float)Math.Acos(Math.Min(1f, q.w)) * Mathf.Rad2Deg;
-            float s = (float)Math.Sqrt(Math.Max(0f, 1f - q.w * q.w));
-            axis = s < 0.0001f ? Vector3.right : new Vector3(q.x / s, q.y / s, q.z / s);
         }
 
         // Applies Z, then X, then Y (q = Y * X * Z), angles in degrees.
@@ -598,14 +347,6 @@ namespace UnityEngine
             return Normalize(new Quaternion((float)qx, (float)qy, (float)qz, (float)qw));
         }
 
-        internal static Quaternion FromMatrix(Matrix4x4 m)
-        {
-            Vector3 c0 = new Vector3(m.m00, m.m10, m.m20).normalized;
-            Vector3 c1 = new Vector3(m.m01, m.m11, m.m21).normalized;
-            Vector3 c2 = new Vector3(m.m02, m.m12, m.m22).normalized;
-            return FromBasis(c0, c1, c2);
-        }
-
         public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
         {
             Vector3 a = fromDirection.normalized;
@@ -674,19 +415,6 @@ namespace UnityEngine
                 (float)(a.w * wa + b.w * wb)));
         }
 
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
-
-        public static Quaternion LerpUnclamped(Quaternion a, Quaternion b, float t)
-        {
-            if (Dot(a, b) < 0f)
-                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-            return Normalize(new Quaternion(
-                a.x + (b.x - a.x) * t,
-                a.y + (b.y - a.y) * t,
-                a.z + (b.z - a.z) * t,
-                a.w + (b.w - a.w) * t));
-        }
-
         public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
         {
             float angle = Angle(from, to);
@@ -717,9 +445,6 @@ namespace UnityEngine
                 (xz - wy) * point.x + (yz + wx) * point.y + (1f - (xx + yy)) * point.z);
         }
 
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - kEpsilon;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
         public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
         public override bool Equals(object other) => other is Quaternion q && Equals(q);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
@@ -739,28 +464,7 @@ namespace UnityEngine
         public float m02, m12, m22, m32;
         public float m03, m13, m23, m33;
 
-        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
-        {
-            m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
-            m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
-            m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
-            m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
-        }
-
         public static Matrix4x4 zero => new Matrix4x4();
-
-        public static Matrix4x4 identity
-        {
-            get
-            {
-                Matrix4x4 m = new Matrix4x4();
-                m.m00 = 1f;
-                m.m11 = 1f;
-                m.m22 = 1f;
-                m.m33 = 1f;
-                return m;
-            }
-        }
 
         public float this[int row, int column]
         {
@@ -820,23 +524,6 @@ namespace UnityEngine
         }
 
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-
-        public void SetColumn(int index, Vector4 column)
-        {
-            this[0, index] = column.x;
-            this[1, index] = column.y;
-            this[2, index] = column.z;
-            this[3, index] = column.w;
-        }
-
-        public void SetRow(int index, Vector4 row)
-        {
-            this[index, 0] = row.x;
-            this[index, 1] = row.y;
-            this[index, 2] = row.z;
-            this[index, 3] = row.w;
-        }
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
         {
@@ -847,24 +534,6 @@ namespace UnityEngine
             m.m03 = pos.x;
             m.m13 = pos.y;
             m.m23 = pos.z;
-            return m;
-        }
-
-        public static Matrix4x4 Translate(Vector3 vector)
-        {
-            Matrix4x4 m = identity;
-            m.m03 = vector.x;
-            m.m13 = vector.y;
-            m.m23 = vector.z;
-            return m;
-        }
-
-        public static Matrix4x4 Scale(Vector3 vector)
-        {
-            Matrix4x4 m = identity;
-            m.m00 = vector.x;
-            m.m11 = vector.y;
-            m.m22 = vector.z;
             return m;
         }
 
@@ -880,27 +549,6 @@ namespace UnityEngine
             m.m20 = xz - wy; m.m21 = yz + wx; m.m22 = 1f - (xx + yy);
             m.m33 = 1f;
             return m;
-        }
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                Matrix4x4 t = new Matrix4x4();
-                for (int r = 0; r < 4; r++)
-                    for (int c = 0; c < 4; c++)
-                        t[r, c] = this[c, r];
-                return t;
-            }
-        }
-
-        public float determinant
-        {
-            get
-            {
-                Cofactors(out double[] inv, out double det);
-                return (float)det;
-            }
         }
 
         // General 4x4 inverse; a singular matrix gives zero.
@@ -945,13 +593,6 @@ namespace UnityEngine
             det = m[0] * inv[0] + m[1] * inv[4] + m[2] * inv[8] + m[3] * inv[12];
         }
 
-        public Vector3 MultiplyPoint(Vector3 point)
-        {
-            Vector3 r = MultiplyPoint3x4(point);
-            float w = m30 * point.x + m31 * point.y + m32 * point.z + m33;
-            return r / w;
-        }
-
         public Vector3 MultiplyPoint3x4(Vector3 point)
         {
             return new Vector3(
@@ -979,15 +620,6 @@ namespace UnityEngine
                 }
             }
             return r;
-        }
-
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v)
-        {
-            return new Vector4(
-                m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-                m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-                m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-                m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
         }
 
         public static bool operator ==(Matrix4x4 a, Matrix4x4 b)
@@ -1038,61 +670,15 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
         public static Color black => new Color(0f, 0f, 0f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
-        public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color green => new Color(0f, 1f, 0f, 1f);
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
-        public static Color yellow => new Color(1f, 0.921568632f, 0.0156862754f, 1f);
-        public static Color cyan => new Color(0f, 1f, 1f, 1f);
-        public static Color magenta => new Color(1f, 0f, 1f, 1f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
 
         // sRGB to linear per colour channel (exact curve); alpha unchanged.
         public Color linear => new Color(ToLinear(r), ToLinear(g), ToLinear(b), a);
-        public Color gamma => new Color(ToGamma(r), ToGamma(g), ToGamma(b), a);
 
         static float ToLinear(float c)
         {
             if (c <= 0.04045f)
                 return c / 12.92f;
             return (float)Math.Pow((c + 0.055) / 1.055, 2.4);
-        }
-
-        static float ToGamma(float c)
-        {
-            if (c <= 0.0031308f)
-                return c * 12.92f;
-            return (float)(1.055 * Math.Pow(c, 1.0 / 2.4) - 0.055);
-        }
-
-        public float maxColorComponent => Math.Max(Math.Max(r, g), b);
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-
-        public float this[int index]
-        {
-            get
-            {
-                switch (index)
-                {
-                    case 0: return r;
-                    case 1: return g;
-                    case 2: return b;
-                    case 3: return a;
-                    default: throw new IndexOutOfRangeException("Invalid Color index!");
-                }
-            }
-            set
-            {
-                switch (index)
-                {
-                    case 0: r = value; break;
-                    case 1: g = value; break;
-                    case 2: b = value; break;
-                    case 3: a = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid Color index!");
-                }
-            }
         }
 
         public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
@@ -1103,16 +689,10 @@ namespace UnityEngine
         }
 
         public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
         public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static Color operator *(Color a, float d) => new Color(a.r * d, a.g * d, a.b * d, a.a * d);
-        public static Color operator *(float d, Color a) => new Color(a.r * d, a.g * d, a.b * d, a.a * d);
-        public static Color operator /(Color a, float d) => new Color(a.r / d, a.g / d, a.b / d, a.a / d);
-        public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
-        public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
 
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
         public bool Equals(Color other) => r.Equals(other.r) && g.Equals(other.g) && b.Equals(other.b) && a.Equals(other.a);
         public override bool Equals(object other) => other is Color c && Equals(c);
@@ -1140,11 +720,6 @@ namespace UnityEngine
             this.a = a;
         }
 
-        static byte ToByte(float c) => (byte)Math.Round(Mathf.Clamp01(c) * 255f);
-
-        public static implicit operator Color32(Color c) => new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
-        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
         public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
         public override bool Equals(object other) => other is Color32 c && Equals(c);
         public override int GetHashCode() => r | (g << 8) | (b << 16) | (a << 24);
@@ -1155,30 +730,19 @@ namespace UnityEngine
     {
         public const float PI = (float)Math.PI;
         public const float Infinity = float.PositiveInfinity;
-        public const float NegativeInfinity = float.NegativeInfinity;
         public const float Deg2Rad = PI * 2f / 360f;
         public const float Rad2Deg = 1f / Deg2Rad;
         public static readonly float Epsilon = float.Epsilon;
 
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
-        public static float Tan(float f) => (float)Math.Tan(f);
-        public static float Asin(float f) => (float)Math.Asin(f);
         public static float Acos(float f) => (float)Math.Acos(f);
-        public static float Atan(float f) => (float)Math.Atan(f);
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int value) => Math.Abs(value);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
         public static float Exp(float power) => (float)Math.Exp(power);
-        public static float Log(float f) => (float)Math.Log(f);
-        public static float Log(float f, float p) => (float)Math.Log(f, p);
-        public static float Log10(float f) => (float)Math.Log10(f);
-        public static float Ceil(float f) => (float)Math.Ceiling(f);
         public static float Floor(float f) => (float)Math.Floor(f);
-        public static float Round(float f) => (float)Math.Round(f);
-        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
 
@@ -1197,17 +761,6 @@ namespace UnityEngine
             float m = values[0];
             for (int i = 1; i < values.Length; i++)
                 if (values[i] < m)
-                    m = values[i];
-            return m;
-        }
-
-        public static float Max(params float[] values)
-        {
-            if (values.Length == 0)
-                return 0f;
-            float m = values[0];
-            for (int i = 1; i < values.Length; i++)
-                if (values[i] > m)
                     m = values[i];
             return m;
         }
@@ -1240,7 +793,6 @@ namespace UnityEngine
         }
 
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
 
         public static float LerpAngle(float a, float b, float t)
         {
@@ -1264,14 +816,6 @@ namespace UnityEngine
             return current + Sign(target - current) * maxDelta;
         }
 
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            float delta = DeltaAngle(current, target);
-            if (-maxDelta < delta && delta < maxDelta)
-                return target;
-            return MoveTowards(current, current + delta, maxDelta);
-        }
-
         public static float SmoothStep(float from, float to, float t)
         {
             t = Clamp01(t);
@@ -1279,27 +823,7 @@ namespace UnityEngine
             return to * t + from * (1f - t);
         }
 
-        public static bool Approximately(float a, float b)
-        {
-            return Math.Abs(b - a) < Math.Max(0.000001f * Math.Max(Math.Abs(a), Math.Abs(b)), Epsilon * 8f);
-        }
-
         public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-
-        public static float PingPong(float t, float length)
-        {
-            t = Repeat(t, length * 2f);
-            return length - Math.Abs(t - length);
-        }
-
-        // Shortest difference between two angles in degrees, in -180..180.
-        public static float DeltaAngle(float current, float target)
-        {
-            float delta = Repeat(target - current, 360f);
-            if (delta > 180f)
-                delta -= 360f;
-            return delta;
-        }
     }
 
     // UnityEngine.Random: one System.Random that InitState reseeds.
@@ -1326,46 +850,6 @@ namespace UnityEngine
             if (minInclusive < maxExclusive)
                 return rng.Next(minInclusive, maxExclusive);
             return rng.Next(maxExclusive + 1, minInclusive + 1);
-        }
-
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    Vector3 v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f)
-                        return v;
-                }
-            }
-        }
-
-        public static Vector3 onUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    Vector3 v = insideUnitSphere;
-                    float sq = v.sqrMagnitude;
-                    if (sq > 1e-6f)
-                        return v / (float)Math.Sqrt(sq);
-                }
-            }
-        }
-
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                while (true)
-                {
-                    Vector2 v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f)
-                        return v;
-                }
-            }
         }
     }
 
@@ -1433,26 +917,11 @@ namespace UnityEngine
             SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
         }
 
-        public void Encapsulate(Bounds bounds)
-        {
-            Encapsulate(bounds.center - bounds.extents);
-            Encapsulate(bounds.center + bounds.extents);
-        }
-
         public bool Contains(Vector3 point)
         {
             Vector3 lo = min, hi = max;
             return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
         }
-
-        public bool Intersects(Bounds bounds)
-        {
-            Vector3 lo = min, hi = max, blo = bounds.min, bhi = bounds.max;
-            return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
-        }
-
-        public static bool operator ==(Bounds lhs, Bounds rhs) => lhs.center == rhs.center && lhs.extents == rhs.extents;
-        public static bool operator !=(Bounds lhs, Bounds rhs) => !(lhs == rhs);
 
         public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
         public override bool Equals(object other) => other is Bounds b && Equals(b);
@@ -1474,16 +943,6 @@ namespace UnityEngine
             m_Width = width;
             m_Height = height;
         }
-
-        public Rect(Vector2 position, Vector2 size)
-        {
-            m_XMin = position.x;
-            m_YMin = position.y;
-            m_Width = size.x;
-            m_Height = size.y;
-        }
-
-        public static Rect zero => new Rect(0f, 0f, 0f, 0f);
 
         public float x
         {
@@ -1508,28 +967,6 @@ namespace UnityEngine
             get => m_Height;
             set => m_Height = value;
         }
-
-        public Vector2 position
-        {
-            get => new Vector2(m_XMin, m_YMin);
-            set
-            {
-                m_XMin = value.x;
-                m_YMin = value.y;
-            }
-        }
-
-        public Vector2 size
-        {
-            get => new Vector2(m_Width, m_Height);
-            set
-            {
-                m_Width = value.x;
-                m_Height = value.y;
-            }
-        }
-
-        public Vector2 center => new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f);
 
         // Setting a min edge keeps the opposite edge where it was, as Unity.
         public float xMin
@@ -1566,14 +1003,6 @@ namespace UnityEngine
             set => m_Height = value - m_YMin;
         }
 
-        public bool Contains(Vector2 point)
-        {
-            return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-        }
-
-        public static bool operator ==(Rect lhs, Rect rhs) => lhs.Equals(rhs);
-        public static bool operator !=(Rect lhs, Rect rhs) => !lhs.Equals(rhs);
-
         public bool Equals(Rect other) => x.Equals(other.x) && y.Equals(other.y) && width.Equals(other.width) && height.Equals(other.height);
         public override bool Equals(object other) => other is Rect r && Equals(r);
         public override int GetHashCode() => x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1);
@@ -1588,23 +1017,11 @@ namespace UnityEngine
     {
         float m_Time;
         float m_Value;
-        float m_InTangent;
-        float m_OutTangent;
 
         public Keyframe(float time, float value)
         {
             m_Time = time;
             m_Value = value;
-            m_InTangent = 0f;
-            m_OutTangent = 0f;
-        }
-
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        {
-            m_Time = time;
-            m_Value = value;
-            m_InTangent = inTangent;
-            m_OutTangent = outTangent;
         }
 
         public float time
@@ -1612,27 +1029,8 @@ namespace UnityEngine
             get => m_Time;
             set => m_Time = value;
         }
-
-        public float value
-        {
-            get => m_Value;
-            set => m_Value = value;
-        }
-
-        public float inTangent
-        {
-            get => m_InTangent;
-            set => m_InTangent = value;
-        }
-
-        public float outTangent
-        {
-            get => m_OutTangent;
-            set => m_OutTangent = value;
-        }
     }
 
-    // Evaluates by straight lines between the keys (Unity uses tangents), clamped at the ends.
     [Serializable]
     public class AnimationCurve
     {
@@ -1641,11 +1039,6 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys)
         {
             this.keys = keys;
-        }
-
-        public AnimationCurve()
-        {
-            m_Keys = new Keyframe[0];
         }
 
         public Keyframe[] keys
@@ -1659,54 +1052,6 @@ namespace UnityEngine
         }
 
         public int length => m_Keys.Length;
-
-        public Keyframe this[int index] => m_Keys[index];
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-
-        public int AddKey(Keyframe key)
-        {
-            List<Keyframe> list = new List<Keyframe>(m_Keys);
-            int i = 0;
-            while (i < list.Count && list[i].time < key.time)
-                i++;
-            if (i < list.Count && list[i].time == key.time)
-                return -1;
-            list.Insert(i, key);
-            m_Keys = list.ToArray();
-            return i;
-        }
-
-        public float Evaluate(float time)
-        {
-            Keyframe[] k = m_Keys;
-            if (k.Length == 0)
-                return 0f;
-            if (time <= k[0].time)
-                return k[0].value;
-            if (time >= k[k.Length - 1].time)
-                return k[k.Length - 1].value;
-            for (int i = 1; i < k.Length; i++)
-            {
-                if (time <= k[i].time)
-                {
-                    float span = k[i].time - k[i - 1].time;
-                    float t = span > 0f ? (time - k[i - 1].time) / span : 1f;
-                    return k[i - 1].value + (k[i].value - k[i - 1].value) * t;
-                }
-            }
-            return k[k.Length - 1].value;
-        }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
-        }
     }
 
     public struct LayerMask
@@ -1728,8 +1073,6 @@ namespace UnityEngine
             set => m_Mask = value;
         }
 
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-
         public static implicit operator LayerMask(int intVal)
         {
             LayerMask mask;
@@ -1743,25 +1086,6 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(layerName))
                 return -1;
             return Array.IndexOf(layerNames, layerName);
-        }
-
-        public static string LayerToName(int layer)
-        {
-            if (layer < 0 || layer >= layerNames.Length)
-                return "";
-            return layerNames[layer];
-        }
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string n in layerNames)
-            {
-                int layer = NameToLayer(n);
-                if (layer != -1)
-                    mask |= 1 << layer;
-            }
-            return mask;
         }
     }
 }

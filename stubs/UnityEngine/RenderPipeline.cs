@@ -26,10 +26,6 @@ namespace UnityEngine.Rendering
     {
         public T value { get; set; }
 
-        public VolumeParameter()
-        {
-        }
-
         public VolumeParameter(T value, bool overrideState = false)
         {
             this.value = value;
@@ -55,7 +51,6 @@ namespace UnityEngine.Rendering
 
     public class VolumeComponent : ScriptableObject
     {
-        public bool active = true;
     }
 
     public class VolumeProfile : ScriptableObject

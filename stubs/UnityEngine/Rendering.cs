@@ -68,7 +68,6 @@ namespace UnityEngine
         }
 
         public Vector3[] vertices { get { return Copy(verts); } set { verts = Copy(value); } }
-        public Vector3[] normals { get { return Copy(norms); } set { norms = Copy(value); } }
         public Vector2[] uv { get { return Copy(uvs); } set { uvs = Copy(value); } }
         public Color32[] colors32 { get { return Copy(cols); } set { cols = Copy(value); } }
         public Matrix4x4[] bindposes { get { return Copy(binds); } set { binds = Copy(value); } }
@@ -102,11 +101,6 @@ namespace UnityEngine
                 while (subMeshes.Count < value) subMeshes.Add(new int[0]);
                 if (subMeshes.Count > value) subMeshes.RemoveRange(value, subMeshes.Count - value);
             }
-        }
-
-        public int[] GetTriangles(int submesh)
-        {
-            return Copy(subMeshes[submesh]);
         }
 
         public void SetVertices(List<Vector3> inVertices)
@@ -181,11 +175,6 @@ namespace UnityEngine
                 deltaTangents = Copy(deltaTangents),
             });
         }
-
-        public string GetBlendShapeName(int shapeIndex)
-        {
-            return shapes[shapeIndex].name;
-        }
     }
 
     public class Shader : Object
@@ -243,7 +232,6 @@ namespace UnityEngine
             keywords = new HashSet<string>(source.keywords);
         }
 
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
         public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
 
         public bool HasProperty(string name)
@@ -270,17 +258,6 @@ namespace UnityEngine
             floats[name] = value;
         }
 
-        public float GetFloat(string name)
-        {
-            float f;
-            return floats.TryGetValue(name, out f) ? f : 0f;
-        }
-
-        public void SetInt(string name, int value)
-        {
-            floats[name] = value;
-        }
-
         public void SetTexture(string name, Texture value)
         {
             textures[name] = value;
@@ -297,25 +274,9 @@ namespace UnityEngine
             offsets[name] = value;
         }
 
-        public Vector2 GetTextureOffset(string name)
-        {
-            Vector2 v;
-            return offsets.TryGetValue(name, out v) ? v : Vector2.zero;
-        }
-
         public void EnableKeyword(string keyword)
         {
             keywords.Add(keyword);
-        }
-
-        public void DisableKeyword(string keyword)
-        {
-            keywords.Remove(keyword);
-        }
-
-        public bool IsKeywordEnabled(string keyword)
-        {
-            return keywords.Contains(keyword);
         }
     }
 
@@ -333,11 +294,6 @@ namespace UnityEngine
             Color c;
             return colors.TryGetValue(name, out c) ? c : new Color(0f, 0f, 0f, 0f);
         }
-
-        public void Clear()
-        {
-            colors.Clear();
-        }
     }
 
     public class Texture : Object
@@ -354,10 +310,6 @@ namespace UnityEngine
         internal Color32[] pixels;
 
         public TextureFormat format { get; internal set; }
-
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
-        {
-        }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
@@ -385,11 +337,6 @@ namespace UnityEngine
         public void SetPixels32(Color32[] colors)
         {
             Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
-        }
-
-        public Color32[] GetPixels32()
-        {
-            return (Color32[])pixels.Clone();
         }
 
         // Uploading to the GPU: nothing to do here.
@@ -452,10 +399,6 @@ namespace UnityEngine
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; }
 
-        public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0)
-        {
-        }
-
         public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits)
         {
             this.width = width;
@@ -495,11 +438,6 @@ namespace UnityEngine
         {
             created = true;
             return true;
-        }
-
-        public bool IsCreated()
-        {
-            return created;
         }
 
         public void Release()
@@ -683,21 +621,10 @@ namespace UnityEngine
             bools[name] = value;
         }
 
-        public bool GetBool(string name)
-        {
-            bool b;
-            return bools.TryGetValue(name, out b) && b;
-        }
-
         // A trigger is a bool that stays set (no state machine consumes it here).
         public void SetTrigger(string name)
         {
             bools[name] = true;
-        }
-
-        public void ResetTrigger(string name)
-        {
-            bools[name] = false;
         }
     }
 
@@ -726,27 +653,13 @@ namespace UnityEngine
 
     public static class GUI
     {
-        private static readonly List<string> drawing = new List<string>();
-
         public static GUISkin skin { get; set; } = new GUISkin();
         public static int depth { get; set; }
         public static Color color { get; set; } = Color.white;
 
-        // The texts of the labels drawn in the last finished frame (what is on screen now).
-        public static List<string> Labels { get; private set; } = new List<string>();
-
-        static GUI()
-        {
-            Engine.FrameEnded += () =>
-            {
-                Labels = new List<string>(drawing);
-                drawing.Clear();
-            };
-        }
-
+        // Drawing: nothing to do here.
         public static void Label(Rect position, string text, GUIStyle style)
         {
-            drawing.Add(text);
         }
     }
 
