@@ -111,6 +111,19 @@ namespace GameNetcodeStuff
             {
                 KillPlayer(force, true, causeOfDeath, deathAnimation);
             }
+            else
+            {
+                externalForceAutoFade += force;
+            }
+        }
+
+        // A push (externalForceAutoFade) moves the player and fades out; with no gravity here,
+        // only its flat part moves him.
+        private void Update()
+        {
+            if (externalForceAutoFade.sqrMagnitude < 0.01f) return;
+            transform.position += new Vector3(externalForceAutoFade.x, 0f, externalForceAutoFade.z) * Time.deltaTime;
+            externalForceAutoFade = Vector3.Lerp(externalForceAutoFade, Vector3.zero, 5f * Time.deltaTime);
         }
 
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default(Vector3), bool setOverrideDropItems = false)

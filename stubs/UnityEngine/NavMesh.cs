@@ -119,8 +119,8 @@ namespace UnityEngine.AI
                     if (d < dist[v] && !walls.Exists(w => Crosses(w, nodes[u], nodes[v]))) { dist[v] = d; prev[v] = u; }
                 }
             }
-            // No way round: straight there.
-            if (prev[1] < 0) return new[] { from, to };
+            // No way round (another part of the map): null; callers go straight there, a partial path.
+            if (prev[1] < 0) return null;
             List<Vector3> path = new List<Vector3>();
             for (int i = 1; i >= 0; i = prev[i]) path.Insert(0, nodes[i]);
             if (start != from) path.Insert(0, from);
@@ -227,7 +227,7 @@ namespace UnityEngine.AI
             if (!isOnNavMesh) return false;
             dest = target;
             next = transform.position;
-            route = Walls.Route(transform.position, target, radius);
+            route = Walls.Route(transform.position, target, radius) ?? new[] { transform.position, target };
             leg = 1;
             hasPath = true;
             return true;
@@ -253,7 +253,8 @@ namespace UnityEngine.AI
             path.ClearCorners();
             if (!isOnNavMesh) return false;
             path.corners = Walls.Route(transform.position, targetPosition, radius);
-            path.status = NavMeshPathStatus.PathComplete;
+            path.status = path.corners != null ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathPartial;
+            path.corners = path.corners ?? new[] { transform.position, targetPosition };
             return true;
         }
 
