@@ -1174,7 +1174,7 @@ namespace JalmeNex
                 player.KillPlayer(fling, true, CauseOfDeath.Mauling, 0, default(Vector3), false);
                 return;
             }
-            player.DamagePlayer(damage, true, true, CauseOfDeath.Mauling, 0, false, fling);
+            player.DamagePlayer(damage, true, true, CauseOfDeath.Mauling, 0, false, default(Vector3));
         }
 
         // ----------------------------------------------------------------- hit / death

@@ -234,10 +234,6 @@ namespace JalmeNex.Tests
                 {
                     Assert.Equal(70, s.Player.health);
                     Assert.False(s.Player.isPlayerDead);
-                    Vector3 before = s.Player.transform.position;
-                    Engine.Run(0.3f);
-                    Assert.True(Vector3.Distance(mj.transform.position, s.Player.transform.position)
-                                > Vector3.Distance(mj.transform.position, before), "the touch pushes him away");
                 }
                 else if (!stageShow)
                 {

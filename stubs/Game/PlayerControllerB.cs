@@ -111,10 +111,6 @@ namespace GameNetcodeStuff
             {
                 KillPlayer(force, true, causeOfDeath, deathAnimation);
             }
-            else
-            {
-                externalForceAutoFade += force;
-            }
         }
 
         // A push (externalForceAutoFade) moves the player and fades out; with no gravity here,
