@@ -48,18 +48,6 @@ namespace JalmeNex.Tests
             return mj.transform.position + mj.LeanWorld + Vector3.up * MichaelJacksonAI.EyeHeight;
         }
 
-        // Steps the game until the condition holds (or the time runs out); true if it held.
-        private static bool RunUntil(Func<bool> done, float seconds, Action eachFrame = null)
-        {
-            for (float t = 0f; t < seconds; t += 1f / 30f)
-            {
-                eachFrame?.Invoke();
-                Engine.Step();
-                if (done()) return true;
-            }
-            return false;
-        }
-
         private static float EyeGlow(MichaelJacksonAI mj)
         {
             MaterialPropertyBlock eyes = new MaterialPropertyBlock();
@@ -81,7 +69,7 @@ namespace JalmeNex.Tests
                 HashSet<Vector3> nodes = new HashSet<Vector3>();
                 foreach (GameObject n in GameObject.FindGameObjectsWithTag("AINode")) nodes.Add(n.transform.position);
                 HashSet<Vector3> walkedTo = new HashSet<Vector3>();
-                RunUntil(() => false, 20f, () => walkedTo.Add(mj.destination));
+                TestGame.RunUntil(() => false, 20f, () => walkedTo.Add(mj.destination));
                 Assert.Equal(MichaelJacksonAI.StRoam, mj.MjState);
                 Assert.True(walkedTo.Count >= 2 && nodes.IsSupersetOf(walkedTo));
                 List<float> adlibs = played.FindAll(p => p.StartsWith("FarVoice:mj_placeholder_roam")).ConvertAll(p => float.Parse(p.Split('@')[1]));
@@ -94,9 +82,9 @@ namespace JalmeNex.Tests
                 mj.agent.Warp(new Vector3(21f, 0f, 11f));
                 s.Goto(new Vector3(24f, 0f, 8f));
                 s.Look(new Vector3(30f, 1.6f, 2f));
-                Assert.True(RunUntil(() => mj.MjState == MichaelJacksonAI.StStalk, 2f));
+                Assert.True(TestGame.RunUntil(() => mj.MjState == MichaelJacksonAI.StStalk, 2f));
                 Assert.Contains("State -> Stalking (target Player)", TestGame.Log);
-                Assert.True(RunUntil(() => mj.Peeking, 10f));
+                Assert.True(TestGame.RunUntil(() => mj.Peeking, 10f));
                 Engine.Run(1f);
                 MJAnimator anim = mj.GetComponent<MJAnimator>();
                 Assert.Equal(Anim.Peek, anim.Mode);
@@ -107,7 +95,7 @@ namespace JalmeNex.Tests
                     StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore), "his body is behind cover");
 
                 // Held in view: he startles, cries and moonwalks away, then roams again.
-                Assert.True(RunUntil(() => mj.MjState == MichaelJacksonAI.StFlee, 3f, () => s.Look(Head(mj))));
+                Assert.True(TestGame.RunUntil(() => mj.MjState == MichaelJacksonAI.StFlee, 3f, () => s.Look(Head(mj))));
                 Assert.Contains("Scared off 1 of 3 times.", TestGame.Log);
                 Assert.Contains(played, p => p.StartsWith("Voice:mj_placeholder_spotted"));
                 Engine.Step();
@@ -115,7 +103,7 @@ namespace JalmeNex.Tests
                 Engine.Run(1f);
                 Assert.Equal(Anim.Moonwalk, anim.Mode);
                 Assert.Equal(7.5f, mj.agent.speed);
-                Assert.True(RunUntil(() => mj.MjState == MichaelJacksonAI.StRoam, 3f));
+                Assert.True(TestGame.RunUntil(() => mj.MjState == MichaelJacksonAI.StRoam, 3f));
             }
             finally
             {
@@ -149,7 +137,7 @@ namespace JalmeNex.Tests
         {
             GameScene s = Start("[Behaviour]|StalkSpeed = 0");
             MichaelJacksonAI mj = StalkInTheOpen(s, distance);
-            RunUntil(() => false, seconds, () => LookAtHim(s, mj, offset));
+            TestGame.RunUntil(() => false, seconds, () => LookAtHim(s, mj, offset));
             Assert.Equal(spotted ? MichaelJacksonAI.StFlee : MichaelJacksonAI.StStalk, mj.MjState);
         }
 
@@ -216,7 +204,7 @@ namespace JalmeNex.Tests
             {
                 MichaelJacksonAI mj = StalkInTheOpen(s, 8f);
                 s.Look(s.Player.gameplayCamera.transform.position + Vector3.back);
-                Assert.True(RunUntil(() => mj.MjState == MichaelJacksonAI.StChase, 2.5f));
+                Assert.True(TestGame.RunUntil(() => mj.MjState == MichaelJacksonAI.StChase, 2.5f));
                 Assert.Contains("State -> Chasing (target Player)", TestGame.Log);
                 Vector3 at = mj.transform.position;
                 Engine.Run(2f);
@@ -229,7 +217,7 @@ namespace JalmeNex.Tests
                 Engine.Run(1.2f);
                 Assert.False(s.Player.disableMoveInput);
                 Assert.Equal(s.Player.movementSpeed * 0.5f, mj.agent.speed, 2);
-                Assert.True(RunUntil(() => s.Player.health < 100 || MJShow.IsTaken(s.Player), 6f));
+                Assert.True(TestGame.RunUntil(() => s.Player.health < 100 || MJShow.IsTaken(s.Player), 6f));
                 if (damage < 100)
                 {
                     Assert.Equal(70, s.Player.health);
@@ -264,8 +252,8 @@ namespace JalmeNex.Tests
             foreach (float ends in new[] { 2.2f, 4.2f })
             {
                 Call(mj, "EnterChase", s.Player);
-                Assert.False(RunUntil(() => mj.MjState != MichaelJacksonAI.StChase, ends - 0.2f));
-                Assert.True(RunUntil(() => mj.MjState == MichaelJacksonAI.StRoam, 0.4f));
+                Assert.False(TestGame.RunUntil(() => mj.MjState != MichaelJacksonAI.StChase, ends - 0.2f));
+                Assert.True(TestGame.RunUntil(() => mj.MjState == MichaelJacksonAI.StRoam, 0.4f));
             }
         }
 

@@ -26,16 +26,6 @@ namespace JalmeNex.Tests
             return (T)typeof(SmoothCriminalAI).GetField(name, Any).GetValue(ai);
         }
 
-        // Steps the game until the condition holds (at most `seconds`).
-        private static bool RunUntil(Func<bool> done, float seconds)
-        {
-            for (float t = 0f; t < seconds && !done(); t += 1f / 30f)
-            {
-                Engine.Step();
-            }
-            return done();
-        }
-
         // A landed game with the player inside, no raids unless the config says; config lines go
         // into the [Smooth Criminal] section unless they name another.
         private static GameScene Landed(string config = "")
@@ -69,11 +59,11 @@ namespace JalmeNex.Tests
             Assert.Equal(SmoothCriminalAI.StWander, ai.ScState);
             Assert.Equal(4.5f, ai.agent.speed);
 
-            Assert.True(RunUntil(() => ai.ScState == SmoothCriminalAI.StChase, 60f));
+            Assert.True(TestGame.RunUntil(() => ai.ScState == SmoothCriminalAI.StChase, 60f));
             Assert.Equal(7f, ai.agent.speed);
             Assert.Contains("Smooth Criminal -> Chasing (Player)", TestGame.Log);
 
-            Assert.True(RunUntil(() => ai.ScState == SmoothCriminalAI.StDance, 30f));
+            Assert.True(TestGame.RunUntil(() => ai.ScState == SmoothCriminalAI.StDance, 30f));
             Assert.Contains("Smooth Criminal took Large axle from Player (20 damage).", TestGame.Log);
             Assert.Equal(80, s.Player.health);
             Assert.Null(s.Player.ItemSlots[0]);
@@ -92,7 +82,7 @@ namespace JalmeNex.Tests
             AudioSource.Played += heard;
             try
             {
-                Assert.True(RunUntil(() => ai.ScState == SmoothCriminalAI.StGone, 10f));
+                Assert.True(TestGame.RunUntil(() => ai.ScState == SmoothCriminalAI.StGone, 10f));
             }
             finally
             {
@@ -105,7 +95,7 @@ namespace JalmeNex.Tests
 
             // VanishTime later he turns up elsewhere and wanders on, the loot still hidden on him.
             Vector3 left = ai.transform.position;
-            Assert.True(RunUntil(() => ai.ScState == SmoothCriminalAI.StWander, 3f));
+            Assert.True(TestGame.RunUntil(() => ai.ScState == SmoothCriminalAI.StWander, 3f));
             Assert.True(Vector3.Distance(left, ai.transform.position) > 10f);
             Assert.True(axle.isHeldByEnemy);
             Assert.Contains("Smooth Criminal -> Gone", TestGame.Log);
@@ -117,10 +107,10 @@ namespace JalmeNex.Tests
             GameScene s = Landed();
             GrabbableObject axle = s.Hold("axle");
             SmoothCriminalAI ai = Spawn(s);
-            Assert.True(RunUntil(() => ai.ScState == SmoothCriminalAI.StChase, 60f));
+            Assert.True(TestGame.RunUntil(() => ai.ScState == SmoothCriminalAI.StChase, 60f));
             s.Player.DiscardHeldObject();
             s.Goto(new Vector3(14f, 0f, 6f));
-            Assert.True(RunUntil(() => ai.ScState != SmoothCriminalAI.StChase, 30f));
+            Assert.True(TestGame.RunUntil(() => ai.ScState != SmoothCriminalAI.StChase, 30f));
             Assert.Equal(SmoothCriminalAI.StDance, ai.ScState);
             Assert.True(axle.isHeldByEnemy);
             Assert.Equal(80, s.Player.health);
@@ -134,7 +124,7 @@ namespace JalmeNex.Tests
             GameScene s = Landed("HitMakesHimDrop = " + hitDrops.ToString().ToLower() + "\n");
             GrabbableObject axle = s.Hold("axle");
             SmoothCriminalAI ai = Spawn(s);
-            Assert.True(RunUntil(() => ai.ScState == SmoothCriminalAI.StDance, 60f));
+            Assert.True(TestGame.RunUntil(() => ai.ScState == SmoothCriminalAI.StDance, 60f));
             Engine.Run(1f);
             s.Look(ai.transform.position + Vector3.up * 1.5f);
             Assert.Same(ai, s.Hit());
@@ -197,7 +187,7 @@ namespace JalmeNex.Tests
             s.Hold("axle");
             s.Player.health = 25;
             SmoothCriminalAI ai = Spawn(s);
-            Assert.True(RunUntil(() => ai.ScState == SmoothCriminalAI.StDance, 60f));
+            Assert.True(TestGame.RunUntil(() => ai.ScState == SmoothCriminalAI.StDance, 60f));
             // With the show on MJShow.Begin(p, push, 1) takes him; with it off the hit kills.
             Assert.Equal(showOn, MJShow.Active);
             Assert.Equal(!showOn, s.Player.isPlayerDead);
@@ -293,10 +283,10 @@ namespace JalmeNex.Tests
             float hit = Time.time;
 
             // He comes back about RevengeDelay later and hunts the player, who carries nothing.
-            Assert.True(RunUntil(() => ai.ScState == SmoothCriminalAI.StChase, 30f));
+            Assert.True(TestGame.RunUntil(() => ai.ScState == SmoothCriminalAI.StChase, 30f));
             Assert.InRange(Time.time - hit, 12f * 0.75f, 12f * 1.25f + 0.5f);
             Assert.True(Field<bool>(ai, "revenge"));
-            Assert.True(RunUntil(() => s.Player.health < 100, 30f));
+            Assert.True(TestGame.RunUntil(() => s.Player.health < 100, 30f));
             Assert.Equal(55, s.Player.health);
             Assert.Empty(Field<HashSet<int>>(ai, "marked"));
         }

@@ -80,6 +80,17 @@ namespace JalmeNex.Tests
             return GameScene.Build();
         }
 
+        // Steps the game until the condition holds (at most `seconds`); true if it held.
+        public static bool RunUntil(Func<bool> done, float seconds, Action eachFrame = null)
+        {
+            for (float t = 0f; t < seconds && !done(); t += 1f / 30f)
+            {
+                eachFrame?.Invoke();
+                Engine.Step();
+            }
+            return done();
+        }
+
         public static string Log => string.Join("\n", BepInEx.Logging.Logger.Lines);
     }
 }
