@@ -104,7 +104,6 @@ public class SpawnableEnemyWithRarity
 public class SelectableLevel : ScriptableObject
 {
     public string PlanetName;
-    public int levelID;
     public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
 }
 

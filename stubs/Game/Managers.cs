@@ -109,7 +109,6 @@ public class RoundManager : NetworkBehaviour
     public static RoundManager Instance;
     public NavMeshHit navHit;
     public SelectableLevel currentLevel;
-    public List<EnemyAI> SpawnedEnemies = new List<EnemyAI>();
 
     private void Awake()
     {
@@ -134,7 +133,6 @@ public class RoundManager : NetworkBehaviour
         GameObject enemy = Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
         NetworkObject netObj = enemy.GetComponent<NetworkObject>();
         netObj.Spawn(true);
-        SpawnedEnemies.Add(enemy.GetComponent<EnemyAI>());
         Game.Say("spawned " + enemyType.enemyName + " at " + spawnPosition.ToString("F1"));
         return new NetworkObjectReference(netObj);
     }

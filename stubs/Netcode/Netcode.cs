@@ -47,8 +47,6 @@ namespace Unity.Netcode
 
         public ulong LocalClientId { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public bool ShutdownInProgress { get; private set; }
         public List<GameObject> NetworkPrefabs { get; } = new List<GameObject>();
@@ -75,7 +73,7 @@ namespace Unity.Netcode
         void OnDestroy()
         {
             Peers.Remove(this);
-            IsListening = IsServer = IsHost = IsClient = false;
+            IsListening = IsServer = false;
             if (Singleton == this) Singleton = null;
         }
 
@@ -88,7 +86,7 @@ namespace Unity.Netcode
         public bool StartHost()
         {
             LocalClientId = ServerClientId;
-            IsServer = IsHost = IsClient = IsListening = true;
+            IsServer = IsListening = true;
             Listen();
             Singleton = this;
             return true;
@@ -99,8 +97,8 @@ namespace Unity.Netcode
         public bool StartClient(ulong clientId = 1)
         {
             LocalClientId = clientId;
-            IsServer = IsHost = false;
-            IsClient = IsListening = true;
+            IsServer = false;
+            IsListening = true;
             Listen();
             if (Singleton == null) Singleton = this;
             NetworkManager host = Peers.Find(p => p.IsServer);
@@ -154,11 +152,6 @@ namespace Unity.Netcode
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback)
         {
             handlers[name] = callback;
-        }
-
-        public void UnregisterNamedMessageHandler(string name)
-        {
-            handlers.Remove(name);
         }
 
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream,
@@ -222,8 +215,6 @@ namespace Unity.Netcode
         }
 
         public int Length { get { return buf.Length; } }
-        public int Capacity { get { return buf.Data.Length; } }
-        public int MaxCapacity { get { return buf.Max; } }
 
         private void Reserve(int n)
         {
@@ -244,18 +235,6 @@ namespace Unity.Netcode
             Array.Copy(value, offset, buf.Data, buf.Length, size);
             buf.Length += size;
         }
-
-        public void WriteByteSafe(byte value)
-        {
-            Reserve(1);
-            buf.Data[buf.Length++] = value;
-        }
-
-        public void WriteValueSafe(int value) { WriteBytesSafe(BitConverter.GetBytes(value)); }
-        public void WriteValueSafe(uint value) { WriteBytesSafe(BitConverter.GetBytes(value)); }
-        public void WriteValueSafe(ulong value) { WriteBytesSafe(BitConverter.GetBytes(value)); }
-        public void WriteValueSafe(float value) { WriteBytesSafe(BitConverter.GetBytes(value)); }
-        public void WriteValueSafe(bool value) { WriteByteSafe(value ? (byte)1 : (byte)0); }
 
         public byte[] ToArray()
         {
@@ -290,11 +269,6 @@ namespace Unity.Netcode
         public int Length { get { return buf.Length; } }
         public int Position { get { return buf.Position; } }
 
-        public void Seek(int position)
-        {
-            buf.Position = Math.Clamp(position, 0, buf.Length);
-        }
-
         private void Check(int n)
         {
             if (buf.Position + n > buf.Length) throw new OverflowException("Reading past the end of the buffer");
@@ -307,25 +281,6 @@ namespace Unity.Netcode
             Array.Copy(buf.Data, buf.Position, value, offset, size);
             buf.Position += size;
         }
-
-        public void ReadByteSafe(out byte value)
-        {
-            Check(1);
-            value = buf.Data[buf.Position++];
-        }
-
-        private byte[] Take(int n)
-        {
-            byte[] b = null;
-            ReadBytesSafe(ref b, n);
-            return b;
-        }
-
-        public void ReadValueSafe(out int value) { value = BitConverter.ToInt32(Take(4), 0); }
-        public void ReadValueSafe(out uint value) { value = BitConverter.ToUInt32(Take(4), 0); }
-        public void ReadValueSafe(out ulong value) { value = BitConverter.ToUInt64(Take(8), 0); }
-        public void ReadValueSafe(out float value) { value = BitConverter.ToSingle(Take(4), 0); }
-        public void ReadValueSafe(out bool value) { ReadByteSafe(out byte b); value = b != 0; }
 
         public void Dispose()
         {
@@ -409,8 +364,6 @@ namespace Unity.Netcode
             }
         }
         public bool IsServer { get { NetworkManager nm = NetworkManager; return nm != null && nm.IsServer; } }
-        public bool IsHost { get { NetworkManager nm = NetworkManager; return nm != null && nm.IsHost; } }
-        public bool IsClient { get { NetworkManager nm = NetworkManager; return nm != null && nm.IsClient; } }
         public bool IsOwner { get { return IsServer; } }
         public NetworkObject NetworkObject { get { return GetComponentInParent<NetworkObject>(); } }
         public bool IsSpawned { get { NetworkObject no = NetworkObject; return no != null && no.IsSpawned; } }

@@ -44,17 +44,10 @@ namespace UnityEngine.InputSystem
         internal Tap tap;
 
         public bool wasPressedThisFrame { get { return tap.Now; } }
-        public bool isPressed { get { return tap.Now; } }
     }
 
     public class KeyControl : ButtonControl
     {
-        public Key keyCode { get; }
-
-        internal KeyControl(Key key)
-        {
-            keyCode = key;
-        }
     }
 
     public class Keyboard
@@ -72,7 +65,7 @@ namespace UnityEngine.InputSystem
             get
             {
                 if (key == Key.None || !Enum.IsDefined(typeof(Key), key)) throw new ArgumentOutOfRangeException(nameof(key));
-                if (!keys.TryGetValue(key, out KeyControl c)) keys[key] = c = new KeyControl(key);
+                if (!keys.TryGetValue(key, out KeyControl c)) keys[key] = c = new KeyControl();
                 return c;
             }
         }

@@ -185,17 +185,13 @@ namespace UnityEngine.AI
         public bool autoBraking { get; set; } = true;
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public int avoidancePriority { get; set; } = 50;
-        public bool updatePosition { get; set; } = true;
         public bool updateRotation { get; set; } = true;
         public int areaMask { get; set; } = NavMesh.AllAreas;
         public Vector3 velocity { get; set; }
-        public bool isStopped { get; set; }
         public bool hasPath { get; private set; }
-        public bool pathPending { get { return false; } }
         public bool isOnNavMesh { get { return enabled && gameObject.activeInHierarchy; } }
 
         private Vector3 dest;
-        private Vector3 next;
         private Vector3[] route = new Vector3[0];
         private int leg;
 
@@ -205,28 +201,10 @@ namespace UnityEngine.AI
             set { SetDestination(value); }
         }
 
-        public Vector3 nextPosition
-        {
-            get { return hasPath ? next : transform.position; }
-            set { next = value; }
-        }
-
-        public float remainingDistance
-        {
-            get
-            {
-                if (!hasPath) return 0f;
-                float d = Vector3.Distance(transform.position, route[leg]);
-                for (int i = leg + 1; i < route.Length; i++) d += Vector3.Distance(route[i - 1], route[i]);
-                return d;
-            }
-        }
-
         public bool SetDestination(Vector3 target)
         {
             if (!isOnNavMesh) return false;
             dest = target;
-            next = transform.position;
             route = Walls.Route(transform.position, target, radius) ?? new[] { transform.position, target };
             leg = 1;
             hasPath = true;
@@ -242,7 +220,6 @@ namespace UnityEngine.AI
         public bool Warp(Vector3 newPosition)
         {
             transform.position = newPosition;
-            next = newPosition;
             ResetPath();
             return true;
         }
@@ -261,7 +238,7 @@ namespace UnityEngine.AI
         // Walks the path corner by corner, stopping at stoppingDistance from the destination.
         void Update()
         {
-            if (!hasPath || isStopped)
+            if (!hasPath)
             {
                 velocity = Vector3.zero;
                 return;
@@ -279,14 +256,12 @@ namespace UnityEngine.AI
             if (left <= 1e-4f || dt <= 0f)
             {
                 velocity = Vector3.zero;
-                next = pos;
                 return;
             }
             Vector3 dir = to / dist;
             float step = Mathf.Min(speed * dt, left);
-            next = pos + dir * step;
             velocity = dir * (step / dt);
-            if (updatePosition) transform.position = next;
+            transform.position = pos + dir * step;
             Vector3 flat = new Vector3(dir.x, 0f, dir.z);
             if (updateRotation && flat.sqrMagnitude > 1e-8f) transform.rotation = Quaternion.LookRotation(flat);
         }

@@ -30,11 +30,6 @@ namespace UnityEngine
         public string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID()
-        {
-            return RuntimeHelpers.GetHashCode(this);
-        }
-
         public override string ToString()
         {
             return name + " (" + GetType().Name + ")";
@@ -75,19 +70,8 @@ namespace UnityEngine
             if (obj) Engine.pendingDestroy.Add(obj);
         }
 
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
-        {
-            Engine.DestroyNow(obj);
-        }
-
         public static void DontDestroyOnLoad(Object target)
         {
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
         }
 
         // Components on active objects, as the engine's search gives them.
@@ -139,10 +123,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -166,11 +146,6 @@ namespace UnityEngine
             bool was = activeInHierarchy;
             active = value;
             Engine.HierarchyChanged(this, was);
-        }
-
-        public bool CompareTag(string t)
-        {
-            return tag == t;
         }
 
         public T AddComponent<T>() where T : Component
@@ -198,20 +173,6 @@ namespace UnityEngine
                 if (c is T t && !c.destroyed) return t;
             }
             return default;
-        }
-
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components)
-            {
-                if (type.IsInstanceOfType(c) && !c.destroyed) return c;
-            }
-            return null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            return components.Where(c => !c.destroyed).OfType<T>().ToArray();
         }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
@@ -252,11 +213,6 @@ namespace UnityEngine
             return Engine.objects.Where(g => g && g.activeInHierarchy && g.tag == tag).ToArray();
         }
 
-        public static GameObject Find(string name)
-        {
-            return Engine.objects.FirstOrDefault(g => g && g.activeInHierarchy && g.name == name);
-        }
-
         // A unit primitive with its mesh, renderer and collider.
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -283,30 +239,9 @@ namespace UnityEngine
             set { owner.name = value; }
         }
 
-        public string tag
-        {
-            get { return owner.tag; }
-            set { owner.tag = value; }
-        }
-
-        public bool CompareTag(string t)
-        {
-            return owner.tag == t;
-        }
-
         public T GetComponent<T>()
         {
             return owner.GetComponent<T>();
-        }
-
-        public Component GetComponent(Type type)
-        {
-            return owner.GetComponent(type);
-        }
-
-        public T[] GetComponents<T>()
-        {
-            return owner.GetComponents<T>();
         }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
@@ -352,8 +287,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => on && Live;
-
         internal override bool Live => on && base.Live;
     }
 
@@ -365,19 +298,6 @@ namespace UnityEngine
             Engine.coroutines.Add(c);
             c.Advance();
             return c;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.done = true;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in Engine.coroutines)
-            {
-                if (c.owner == this) c.done = true;
-            }
         }
     }
 
@@ -412,18 +332,6 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() { return keepWaiting; }
-        public void Reset() { }
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
@@ -452,7 +360,6 @@ namespace UnityEngine
                 case WaitForSeconds _: return Time.time < resumeAt;
                 case Coroutine c: return !c.done;
                 case AsyncOperation op: return !op.isDone;
-                case CustomYieldInstruction y: return y.keepWaiting;
                 default: return false;
             }
         }
@@ -476,7 +383,7 @@ namespace UnityEngine
                 }
                 if (!more) { stack.Pop(); continue; }
                 object y = top.Current;
-                if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { stack.Push(nested); continue; }
+                if (y is IEnumerator nested) { stack.Push(nested); continue; }
                 waitingOn = y;
                 if (y is WaitForSeconds w) resumeAt = Time.time + w.seconds;
                 return;
@@ -491,12 +398,10 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime => deltaTime;
         public static float realtimeSinceStartup => time;
-        public static float unscaledTime => time;
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentT;
         internal readonly List<Transform> children = new List<Transform>();
@@ -508,13 +413,7 @@ namespace UnityEngine
         public Quaternion localRotation { get { return localRot; } set { localRot = value; } }
         public Vector3 localScale { get { return localScl; } set { localScl = value; } }
 
-        public Transform parent
-        {
-            get { return parentT; }
-            set { SetParent(value, true); }
-        }
-
-        public Transform root => parentT == null ? this : parentT.root;
+        public Transform parent => parentT;
         public int childCount => children.Count;
 
         public Matrix4x4 localToWorldMatrix
@@ -561,19 +460,7 @@ namespace UnityEngine
             set { localRot = Quaternion.Euler(value.x, value.y, value.z); }
         }
 
-        public Vector3 forward
-        {
-            get { return rotation * Vector3.forward; }
-            set { rotation = Quaternion.LookRotation(value); }
-        }
-
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
-
-        public void SetParent(Transform p)
-        {
-            SetParent(p, true);
-        }
+        public Vector3 forward => rotation * Vector3.forward;
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -606,20 +493,9 @@ namespace UnityEngine
             rotation = rot;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 pos, Quaternion rot)
-        {
-            localPos = pos;
-            localRot = rot;
-        }
-
         public Transform GetChild(int index)
         {
             return children[index];
-        }
-
-        public int GetSiblingIndex()
-        {
-            return parentT == null ? 0 : parentT.children.IndexOf(this);
         }
 
         // A child by name, or a path of names separated by '/'.
@@ -661,47 +537,6 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 d)
         {
             return Quaternion.Inverse(rotation) * d;
-        }
-
-        public Vector3 TransformVector(Vector3 v)
-        {
-            return localToWorldMatrix.MultiplyVector(v);
-        }
-
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            return worldToLocalMatrix.MultiplyVector(v);
-        }
-
-        public void LookAt(Transform target)
-        {
-            LookAt(target.position, Vector3.up);
-        }
-
-        public void LookAt(Vector3 target)
-        {
-            LookAt(target, Vector3.up);
-        }
-
-        public void LookAt(Vector3 target, Vector3 worldUp)
-        {
-            Vector3 d = target - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-
-        public void Rotate(Vector3 eulers)
-        {
-            localRot = localRot * Quaternion.Euler(eulers.x, eulers.y, eulers.z);
-        }
-
-        public void Translate(Vector3 d)
-        {
-            position = position + TransformDirection(d);
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return children.ToList().GetEnumerator();
         }
     }
 
