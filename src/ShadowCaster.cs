@@ -135,9 +135,11 @@ namespace JalmeNex
             for (int c = 0; c < parts.Count; c++)
             {
                 var p = parts[c];
-                if (p.single != null)
+                // A rigid part is told by its missing bind poses, so one whose transform was
+                // destroyed is skipped, not taken for a skinned part.
+                if (p.bind == null)
                 {
-                    p.skip = !p.single.gameObject.activeInHierarchy;
+                    p.skip = p.single == null || !p.single.gameObject.activeInHierarchy;
                     if (!p.skip) Store(p.m, 0, worldToSheet * p.single.localToWorldMatrix);
                     continue;
                 }

@@ -121,6 +121,39 @@ namespace JalmeNex.Tests
             Assert.Empty(Engine.Exceptions);
         }
 
+        // The fire at 195.4 s comes in every show, the second one too (its skip follows the new start).
+        [Fact]
+        public void EveryShowHasItsFire()
+        {
+            GameScene s = TestGame.Start("[Smooth Criminal Show]\nStartAt = 190\n");
+            for (int show = 0; show < 2; show++)
+            {
+                s.Round.inShipPhase = false;
+                s.Land(1);
+                Assert.True(MJShow.Begin(s.Player, Vector3.up, MJShow.KindSC));
+                Run(6f);
+                Assert.Single(Object.FindObjectsOfType<MJFire>());
+                Run(3f);
+                s.Round.inShipPhase = true;
+                Engine.Step();
+                Assert.False(MJShow.Active);
+            }
+        }
+
+        // A hat part destroyed while the dancers cast curtain shadows: left out, the show goes on.
+        [Fact]
+        public void ShowGoesOnWithoutADestroyedHatPart()
+        {
+            GameScene s = TestGame.Start("[Smooth Criminal Show]\nStartAt = 40\n");
+            s.Land(1);
+            Assert.True(MJShow.Begin(s.Player, Vector3.up, MJShow.KindSC));
+            Run(1f);
+            Object.Destroy(Find<Transform>("GrayHat").GetChild(0).gameObject);
+            Run(2f);
+            Assert.True(MJShow.Active);
+            Assert.DoesNotContain("Stage show failed", TestGame.Log);
+        }
+
         [Fact]
         public void TakenPlayerIsNoTargetUntilTheShowEnds()
         {
