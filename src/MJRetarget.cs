@@ -17,6 +17,8 @@ namespace JalmeNex
         public string report = "";
         private RetargetCore core;
         private Transform[] bones;
+        // Source material -> its stage copy.
+        private readonly Dictionary<Material, Material> matMap = new Dictionary<Material, Material>();
 
         // Copies all skinned meshes of an entity onto one new skeleton.
         // Null when the skeleton is not understood or the copy fails.
@@ -31,6 +33,7 @@ namespace JalmeNex
                 if (!c.Make(smrs, srcRoot, forcedMaterial, glow, withAttachments, parent, name))
                 {
                     if (c.root != null) Object.Destroy(c.root.gameObject);
+                    foreach (Material m in c.matMap.Values) Object.Destroy(m);
                     Plugin.Log.LogWarning("No stage copy of " + name + ": " + c.report);
                     return null;
                 }
@@ -40,6 +43,7 @@ namespace JalmeNex
             catch (System.Exception e)
             {
                 if (c.root != null) Object.Destroy(c.root.gameObject);
+                foreach (Material m in c.matMap.Values) Object.Destroy(m);
                 Plugin.Log.LogWarning("Stage copy of " + name + " failed: " + e);
                 return null;
             }
@@ -125,7 +129,6 @@ namespace JalmeNex
                 bones[i] = gb.transform;
             }
 
-            Dictionary<Material, Material> matMap = new Dictionary<Material, Material>();
             int made = 0;
             foreach (SkinnedMeshRenderer old in smrs)
             {
@@ -355,8 +358,8 @@ namespace JalmeNex
                 {
                     copy = new Material(m);
                     copy.name = m.name + "_Stage";
-                    // Copies are created at runtime and kept out of the scene and saving; nothing
-                    // here destroys them.
+                    // Copies are created at runtime and kept out of the scene and saving; Build
+                    // destroys them with the root when the copy fails.
                     copy.hideFlags = HideFlags.HideAndDontSave;
                     if (glow > 0f)
                     {
