@@ -39,14 +39,14 @@ namespace JalmeNex
 				// At least 2 frames are needed to interpolate; the 200000 cap bounds the
 				// allocation. A short stream throws EndOfStreamException rather than returning
 				// null.
-				if (r.ReadInt32() != 17 || c.frameCount <= 1 || c.frameCount > 200000) return null;
-				c.quats = new short[c.frameCount * 17 * 4];
+				if (r.ReadInt32() != Rig.Count || c.frameCount <= 1 || c.frameCount > 200000) return null;
+				c.quats = new short[c.frameCount * Rig.Count * 4];
 				c.hips = new float[c.frameCount * 3];
 				for (int f = 0; f < c.frameCount; f++)
 				{
 					for (int k = 0; k < 3; k++) c.hips[f * 3 + k] = r.ReadSingle();
-					int at = f * 17 * 4;
-					for (int i = 0; i < 17 * 4; i++) c.quats[at + i] = r.ReadInt16();
+					int at = f * Rig.Count * 4;
+					for (int i = 0; i < Rig.Count * 4; i++) c.quats[at + i] = r.ReadInt16();
 				}
 				return c;
 			}
@@ -54,7 +54,7 @@ namespace JalmeNex
 
 		private Quaternion Q(int frame, int bone)
 		{
-			int o = (frame * 17 + bone) * 4;
+			int o = (frame * Rig.Count + bone) * 4;
 			// Converts back to about -1..1; the result is not renormalized.
 			const float inv = 1f / 32767f;
 			return new Quaternion(quats[o] * inv, quats[o + 1] * inv, quats[o + 2] * inv, quats[o + 3] * inv);
@@ -73,7 +73,7 @@ namespace JalmeNex
 			int a = Mathf.Clamp((int)frame, 0, frameCount - 2);
 			float u = frame - a;
 			int b = a + 1;
-			for (int i = 0; i < 17; i++) p.rot[i] = M.Slerp(Q(a, i), Q(b, i), u);
+			for (int i = 0; i < Rig.Count; i++) p.rot[i] = M.Slerp(Q(a, i), Q(b, i), u);
 			p.hipsPos = new Vector3(
 				M.Lerp(hips[a * 3 + 0], hips[b * 3 + 0], u),
 				M.Lerp(hips[a * 3 + 1], hips[b * 3 + 1], u),

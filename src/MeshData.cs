@@ -44,8 +44,8 @@ namespace JalmeNex
         {
             // Glow geometry always goes to list 1, whatever mat says. cur also stamps vmat on
             // every vertex Add creates, so Begin must run before the part's Add calls.
-            cur = glow ? 1 : mat;
-            return cur == 1 ? glowTris : cur == 2 ? sparkTris : tris;
+            cur = glow ? Rig.MatGlow : mat;
+            return cur == Rig.MatGlow ? glowTris : cur == Rig.MatSequin ? sparkTris : tris;
         }
 
         private int Add(Vector3 p, int col, int b)
@@ -82,7 +82,7 @@ namespace JalmeNex
         {
             // Every material other than 1 lands in headTris. ComputeNormals never sums headTris,
             // so these vertices depend on their imported normal.
-            List<int> list = material == 1 ? glowTris : headTris; // head artwork gets its own texture material
+            List<int> list = material == Rig.MatGlow ? glowTris : headTris; // head artwork gets its own texture material
             list.Add(a); list.Add(b); list.Add(c);
         }
 

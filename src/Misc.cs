@@ -289,8 +289,8 @@ internal sealed class ScCrowd
         var c = new ScCrowd();
         c.count = n;
         var vertices = new Vector3[n * 4];
-        var rest = new Vector3[n * 4];
-        var tri = new Color32[n * 4];
+        var swayDeltas = new Vector3[n * 4];
+        var colors = new Color32[n * 4];
         var uv = new Vector2[n * 4];
         var indices = new int[n * 6];
         // A fixed seed gives the same lean and colours on every build.
@@ -310,10 +310,10 @@ internal sealed class ScCrowd
             var wave = new Vector3(2.4f, -0.5f, 0);
             // Only the two head vertices carry the blend-shape offset, so the feet stay put while
             // the top sways.
-            rest[v + 1] = wave;
-            rest[v + 2] = wave;
+            swayDeltas[v + 1] = wave;
+            swayDeltas[v + 2] = wave;
             var outfit = Palette[rng.Next(Palette.Length)];
-            tri[v] = tri[v + 1] = tri[v + 2] = tri[v + 3] = outfit;
+            colors[v] = colors[v + 1] = colors[v + 2] = colors[v + 3] = outfit;
             uv[v + 0] = new Vector2(0, 0);
             uv[v + 1] = new Vector2(0, 1);
             uv[v + 2] = new Vector2(1, 1);
@@ -332,10 +332,10 @@ internal sealed class ScCrowd
         // figures.
         m.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
         m.vertices = vertices;
-        m.colors32 = tri;
+        m.colors32 = colors;
         m.uv = uv;
         m.triangles = indices;
-        m.AddBlendShapeFrame("sway", 100f, rest, null, null);
+        m.AddBlendShapeFrame("sway", 100f, swayDeltas, null, null);
         m.RecalculateBounds();
 
         // Body silhouette: tapering to the sides, cut off at the top, brighter

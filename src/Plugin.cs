@@ -593,13 +593,13 @@ namespace JalmeNex
                 {
                     bool pressed;
                     try { pressed = kb[showKey].wasPressedThisFrame; } catch (Exception) { showKey = Key.None; return; }
-                    if (pressed) DebugShow(0);
+                    if (pressed) DebugShow(MJShow.KindST);
                 }
                 if (scShowKey != Key.None)
                 {
                     bool pressed;
                     try { pressed = kb[scShowKey].wasPressedThisFrame; } catch (Exception) { scShowKey = Key.None; return; }
-                    if (pressed) DebugShow(1);
+                    if (pressed) DebugShow(MJShow.KindSC);
                 }
             }
 

@@ -30,7 +30,7 @@ namespace JalmeNex
         public ShadowJob(ShadowMask mask)
         {
             this.mask = mask;
-            for (int i = 0; i < MaxFigures; i++) { figP[i] = new Vector3[17]; figR[i] = new Quaternion[17]; }
+            for (int i = 0; i < MaxFigures; i++) { figP[i] = new Vector3[Rig.Count]; figR[i] = new Quaternion[Rig.Count]; }
         }
 
         public void Begin(float perUnit) { casters.Clear(); lights.Clear(); levels.Clear(); figs = 0; this.perUnit = perUnit; }
@@ -47,7 +47,7 @@ namespace JalmeNex
             if (figs >= MaxFigures) return;
             // Exactly 17 joints are copied, so the caller may reuse its arrays once AddFigure
             // returns.
-            Array.Copy(p, figP[figs], 17); Array.Copy(q, figR[figs], 17);
+            Array.Copy(p, figP[figs], Rig.Count); Array.Copy(q, figR[figs], Rig.Count);
             figLight[figs] = light; figBulk[figs] = bulk;
             figs++;
         }

@@ -209,32 +209,32 @@ namespace JalmeNex
         public void Figure(Vector3 light, Vector3[] p, Quaternion[] q, float perUnit, float bulk, bool hat)
         {
             float k = 1 / perUnit;
-            var root = D(p[0], perUnit); var neck = D(p[1], perUnit);
-            var chest = D(p[2], perUnit); var pelvis = D(p[3], perUnit);
-            var head = D(p[4], perUnit);
-            var top = D(p[4] + q[4] * new Vector3(0, .11f, .02f), perUnit);
-            Capsule(light, root, neck, .15f * bulk * k, .14f * bulk * k);
-            Capsule(light, neck, chest, .14f * bulk * k, .16f * bulk * k);
-            Capsule(light, chest, pelvis, .15f * bulk * k, .06f * bulk * k);
-            Capsule(light, pelvis, head, .06f * bulk * k, .07f * bulk * k);
+            var hips = D(p[Rig.Hips], perUnit); var spine = D(p[Rig.Spine], perUnit);
+            var chest = D(p[Rig.Chest], perUnit); var neck = D(p[Rig.Neck], perUnit);
+            var head = D(p[Rig.Head], perUnit);
+            var top = D(p[Rig.Head] + q[Rig.Head] * new Vector3(0, .11f, .02f), perUnit);
+            Capsule(light, hips, spine, .15f * bulk * k, .14f * bulk * k);
+            Capsule(light, spine, chest, .14f * bulk * k, .16f * bulk * k);
+            Capsule(light, chest, neck, .15f * bulk * k, .06f * bulk * k);
+            Capsule(light, neck, head, .06f * bulk * k, .07f * bulk * k);
             Ball(light, top, .115f * bulk * k);
-            Arm(light, p, q, 5, 6, 7, perUnit, bulk);
-            Arm(light, p, q, 8, 9, 10, perUnit, bulk);
-            Leg(light, p, q, 11, 12, 13, perUnit, bulk);
-            Leg(light, p, q, 14, 15, 16, perUnit, bulk);
+            Arm(light, p, q, Rig.LUpperArm, Rig.LLowerArm, Rig.LHand, perUnit, bulk);
+            Arm(light, p, q, Rig.RUpperArm, Rig.RLowerArm, Rig.RHand, perUnit, bulk);
+            Leg(light, p, q, Rig.LUpperLeg, Rig.LLowerLeg, Rig.LFoot, perUnit, bulk);
+            Leg(light, p, q, Rig.RUpperLeg, Rig.RLowerLeg, Rig.RFoot, perUnit, bulk);
             if (hat)
             {
                 // A brim across and along the head, and a crown above it,
                 // placed in the head's own axes.
-                Vector3 axis = q[4] * Vector3.up, lat = q[4] * Vector3.right;
-                var zerp = q[4] * Vector3.forward;
+                Vector3 axis = q[Rig.Head] * Vector3.up, lat = q[Rig.Head] * Vector3.right;
+                var fwd = q[Rig.Head] * Vector3.forward;
                 // The hat is placed from raw joint positions in the head's axes and mapped through
                 // D only at the end, so bulk scales it with the figure.
-                var anchor = p[4] + axis * (.19f * bulk) + zerp * .02f;
-                Capsule(light, D(anchor - lat * (.17f * bulk) - zerp * .02f, perUnit),
-                    D(anchor + lat * (.17f * bulk) - zerp * .02f, perUnit), .035f * k, .035f * k);
-                Capsule(light, D(anchor - zerp * (.14f * bulk), perUnit),
-                    D(anchor + zerp * (.17f * bulk), perUnit), .035f * k, .035f * k);
+                var anchor = p[Rig.Head] + axis * (.19f * bulk) + fwd * .02f;
+                Capsule(light, D(anchor - lat * (.17f * bulk) - fwd * .02f, perUnit),
+                    D(anchor + lat * (.17f * bulk) - fwd * .02f, perUnit), .035f * k, .035f * k);
+                Capsule(light, D(anchor - fwd * (.14f * bulk), perUnit),
+                    D(anchor + fwd * (.17f * bulk), perUnit), .035f * k, .035f * k);
                 Ball(light, D(anchor + axis * (.07f * bulk), perUnit), .10f * bulk * k);
             }
         }
@@ -244,20 +244,20 @@ namespace JalmeNex
             float k = 1 / perUnit;
             var shoulder = D(p[up], perUnit); var elbow = D(p[lo], perUnit);
             var wrist = D(p[hand], perUnit);
-            var top = D(p[hand] + q[hand] * new Vector3(0, -.15f, 0), perUnit);
+            var fingers = D(p[hand] + q[hand] * new Vector3(0, -.15f, 0), perUnit);
             Capsule(light, shoulder, elbow, .055f * bulk * k, .048f * bulk * k);
             Capsule(light, elbow, wrist, .046f * bulk * k, .038f * bulk * k);
-            Capsule(light, wrist, top, .045f * bulk * k, .030f * bulk * k);
+            Capsule(light, wrist, fingers, .045f * bulk * k, .030f * bulk * k);
         }
         void Leg(Vector3 light, Vector3[] p, Quaternion[] q, int up, int lo, int foot, float perUnit, float bulk)
         {
             float k = 1 / perUnit;
             var hip = D(p[up], perUnit); var knee = D(p[lo], perUnit);
             var ankle = D(p[foot], perUnit);
-            var top = D(p[foot] + q[foot] * new Vector3(0, -.05f, .17f), perUnit);
+            var toe = D(p[foot] + q[foot] * new Vector3(0, -.05f, .17f), perUnit);
             Capsule(light, hip, knee, .080f * bulk * k, .060f * bulk * k);
             Capsule(light, knee, ankle, .060f * bulk * k, .045f * bulk * k);
-            Capsule(light, ankle, top, .050f * bulk * k, .040f * bulk * k);
+            Capsule(light, ankle, toe, .050f * bulk * k, .040f * bulk * k);
         }
     }
 }
