@@ -43,11 +43,11 @@ namespace JalmeNex
 
         private readonly Production[] prods = new Production[2];
         private readonly Pose pose = new Pose();
-        private readonly Pose pose2 = new Pose();
-        private readonly Vector3[] fkPos = new Vector3[17];
-        private readonly Quaternion[] fkRot = new Quaternion[17];
-        private readonly Vector3[] mjP = new Vector3[17];
-        private readonly Quaternion[] mjR = new Quaternion[17];
+        private readonly Pose dancerPose = new Pose();
+        private readonly Vector3[] fkPos = new Vector3[Rig.Count];
+        private readonly Quaternion[] fkRot = new Quaternion[Rig.Count];
+        private readonly Vector3[] mjP = new Vector3[Rig.Count];
+        private readonly Quaternion[] mjR = new Quaternion[Rig.Count];
         private readonly List<AudioListener> mutedListeners = new List<AudioListener>();
 
         private GameObject rig;
@@ -175,18 +175,18 @@ namespace JalmeNex
                     // Held items keep their own renderers; everything else on him is switched off.
                     p.DisablePlayerModel(p.gameObject, false, true);
                     h.Clear();
-                    foreach (Renderer r2 in p.GetComponentsInChildren<Renderer>())
+                    foreach (Renderer rend in p.GetComponentsInChildren<Renderer>())
                     {
                         // Skinned renderers are left to DisablePlayerModel, held items keep their
                         // own renderers, and renderers that are already off stay off. Only what
                         // this code switched off is switched back on.
-                        if (r2 == null || !r2.enabled || r2 is SkinnedMeshRenderer || r2.GetComponentInParent<GrabbableObject>() != null)
+                        if (rend == null || !rend.enabled || rend is SkinnedMeshRenderer || rend.GetComponentInParent<GrabbableObject>() != null)
                         {
                             continue;
                         }
 
-                        r2.enabled = false;
-                        h.Add(r2);
+                        rend.enabled = false;
+                        h.Add(rend);
                     }
 
                     if (p.usernameCanvas != null)
@@ -197,11 +197,11 @@ namespace JalmeNex
                     return;
                 }
 
-                foreach (Renderer r3 in h)
+                foreach (Renderer rend in h)
                 {
-                    if (r3 != null)
+                    if (rend != null)
                     {
-                        r3.enabled = true;
+                        rend.enabled = true;
                     }
                 }
 
@@ -476,7 +476,7 @@ namespace JalmeNex
                 // group, and the rest gives the see-through draw slot. For example, 612 is group 6
                 // (the live feed screens) with slot 12.
                 int group = m.order / 100;
-                int beat = m.order % 100;
+                int slot = m.order % 100;
                 if (m.kind == 0)
                 {
                     Material om = new Material(hdLit)
@@ -519,9 +519,8 @@ namespace JalmeNex
                     // Without a see-through shader, only Billie Jean's slot 0 panels are kept, as
                     // a lit floor. Every other see-through material stays null, and its chunks are
                     // skipped below.
-                    if (beat == 0 && p.kind == KindST)
+                    if (slot == 0 && p.kind == KindST)
                     {
-                        // Without a see-through shader the base panels are drawn as a lit floor.
                         Material fm = new Material(hdLit)
                         {
                             name = "MJ_StagePanels",
@@ -561,7 +560,7 @@ namespace JalmeNex
                     }
 
                     // Draw order from the stage data.
-                    lm.renderQueue = 2980 + beat * 2;
+                    lm.renderQueue = 2980 + slot * 2;
                     mats[i] = lm;
                     if (group > 0)
                     {
@@ -668,7 +667,7 @@ namespace JalmeNex
 
             // Clearing the raw image bytes frees them. This is safe because a failed build is not
             // retried; stageTried stays set.
-            sd.textures = null; // the images are loaded; the bytes are no longer needed
+            sd.textures = null;
             Transform perfHolder = Performer("Performer", p);
             p.performer = MJAssets.BuildPuppet(perfHolder, 0, Mathf.Clamp(Plugin.ShowPerformerGlow.Value, 0f, 3f), p.kind == KindSC);
             if (p.performer == null)
@@ -743,7 +742,7 @@ namespace JalmeNex
 
                 int live = 0;
                 // This counts the triangles of every mesh caster, for the log line only.
-                int mjTris = p.mjCaster != null ? mj.Triangles : 0;
+                int tris = p.mjCaster != null ? mj.Triangles : 0;
                 for (int i = 0; i < p.extras.Length; i++)
                 {
                     Extra x = p.extras[i];
@@ -771,12 +770,12 @@ namespace JalmeNex
                     {
                         x.caster = c;
                         live++;
-                        mjTris += c.Triangles;
+                        tris += c.Triangles;
                     }
                 }
 
                 Plugin.Log.LogInfo("Curtain shadows: " + (p.mjCaster != null ? "his model" : "his outline only")
-                    + ", " + live + " dancers' models (" + mjTris + " triangles).");
+                    + ", " + live + " dancers' models (" + tris + " triangles).");
             }
             catch (Exception e)
             {
@@ -897,7 +896,7 @@ namespace JalmeNex
             // Every performer holder is turned 180° and scaled 1.35. This is the 1.35 in
             // WorldPerUnit.
             t.localRotation = Quaternion.Euler(0f, 180f, 0f);
-            t.localScale = Vector3.one * 1.35f;
+            t.localScale = Vector3.one * Rig.WorldScale;
             return t;
         }
 
@@ -1036,8 +1035,7 @@ namespace JalmeNex
 
             // The dancers need the config switch to be on and a crew model to be found. Either
             // failing leaves the show without dancers, but the walk-on is still built.
-            bool ok = Plugin.ScShowBackups.Value;
-            if (ok && FindCrewModel(out SkinnedMeshRenderer crew, out Transform crewRoot, out Material suit))
+            if (Plugin.ScShowBackups.Value && FindCrewModel(out SkinnedMeshRenderer crew, out Transform crewRoot, out Material suit))
             {
                 string[] clipNames = { "sc_show_d1.bin", "sc_show_d2.bin", "sc_show_d3.bin", "sc_show_d4.bin" };
                 for (int d = 0; d < clipNames.Length; d++)
@@ -1474,14 +1472,14 @@ namespace JalmeNex
         private void BuildScreen(Camera like)
         {
             // The render texture matches the game's own player screen where there is one.
-            RawImage cabinScreen = null;
+            RawImage playerScreen = null;
             RenderTexture source = null;
             try
             {
-                cabinScreen = HUDManager.Instance != null ? HUDManager.Instance.playerScreenTexture : null;
-                if (cabinScreen != null)
+                playerScreen = HUDManager.Instance != null ? HUDManager.Instance.playerScreenTexture : null;
+                if (playerScreen != null)
                 {
-                    source = cabinScreen.texture as RenderTexture;
+                    source = playerScreen.texture as RenderTexture;
                 }
             }
             catch (Exception)
@@ -1531,22 +1529,22 @@ namespace JalmeNex
             fill.raycastTarget = false;
             Stretch(fill.rectTransform);
 
-            RawImage mirroredCameraFeed = new GameObject("View").AddComponent<RawImage>();
-            mirroredCameraFeed.transform.SetParent(canvasGo.transform, false);
-            mirroredCameraFeed.texture = screenTex;
-            mirroredCameraFeed.raycastTarget = false;
-            if (cabinScreen != null)
+            RawImage view = new GameObject("View").AddComponent<RawImage>();
+            view.transform.SetParent(canvasGo.transform, false);
+            view.texture = screenTex;
+            view.raycastTarget = false;
+            if (playerScreen != null)
             {
                 // The uv rect and any custom material are copied from the game's player screen, so
                 // the show is framed and post-processed like the normal view.
-                mirroredCameraFeed.uvRect = cabinScreen.uvRect;
-                if (cabinScreen.material != null && cabinScreen.material != cabinScreen.defaultMaterial)
+                view.uvRect = playerScreen.uvRect;
+                if (playerScreen.material != null && playerScreen.material != playerScreen.defaultMaterial)
                 {
-                    mirroredCameraFeed.material = cabinScreen.material;
+                    view.material = playerScreen.material;
                 }
             }
 
-            Stretch(mirroredCameraFeed.rectTransform);
+            Stretch(view.rectTransform);
 
             fadeImage = new GameObject("Fade").AddComponent<Image>();
             fadeImage.transform.SetParent(canvasGo.transform, false);
@@ -1739,7 +1737,7 @@ namespace JalmeNex
 
                 // Driving with dt = 0 poses the first frame before it is drawn. It also forces
                 // every uv scroll to update and runs any shadow job immediately.
-                Drive(0f);                                      // the first frame is posed before it is drawn
+                Drive(0f);
             }
             catch (Exception e)
             {
@@ -2107,11 +2105,11 @@ namespace JalmeNex
                 return;
             }
 
-            StartOfRound r0 = StartOfRound.Instance;
+            StartOfRound round = StartOfRound.Instance;
             PlayerControllerB me = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
             // The show runs only on the machine of the player it was started for. If the round or
             // the local player disappears, or the local player changes, it ends without a kill.
-            if (r0 == null || me == null || player == null || me != player)
+            if (round == null || me == null || player == null || me != player)
             {
                 Finish(false);
                 return;
@@ -2130,7 +2128,7 @@ namespace JalmeNex
             }
 
             // The show ends without a kill once the round is back in the ship phase.
-            if (r0.inShipPhase)
+            if (round.inShipPhase)
             {
                 Finish(false);
                 return;
@@ -2241,7 +2239,7 @@ namespace JalmeNex
             // --- The performer's pose.
             q.dance.Sample(Mathf.Min(t, q.dance.Length - 0.05f), pose);
             Transform[] b = q.performer.bones;
-            for (int i = 0; i < 17; i++)
+            for (int i = 0; i < Rig.Count; i++)
             {
                 b[i].localRotation = pose.rot[i];
             }
@@ -2249,7 +2247,7 @@ namespace JalmeNex
             b[0].localPosition = pose.hipsPos;
 
             // Bone 17 lags smoothly toward a blend of bone 4 and the model's facing.
-            Transform neck = b[17];
+            Transform hair = b[Rig.HairBone];
             // The target is 80% of the way from bone 4's rotation to the model's own facing, so
             // bone 17 mostly keeps the body's heading and only partly follows bone 4.
             Quaternion want = Quaternion.Slerp(b[4].rotation, q.performer.model.rotation, 0.8f);
@@ -2265,7 +2263,7 @@ namespace JalmeNex
             // e^(-7 × 0.0167) ≈ 0.11 of the remaining gap is closed each frame. With dt = 0, as on
             // the first posed frame from StartShow, it does not move at all.
             q.hairRot = Quaternion.Slerp(q.hairRot, want, 1f - Mathf.Exp(-7f * dt));
-            neck.rotation = q.hairRot;
+            hair.rotation = q.hairRot;
 
             Vector3 mj = b[0].position;
             if (q.shadowBlob != null)
@@ -2470,11 +2468,11 @@ namespace JalmeNex
                     float a = ScLights.PoolLevel(t);
                     // The pools are switched on or off only when they change, which avoids
                     // toggling them every frame.
-                    if ((Object)q.poolMat != (Object)null)
+                    if (q.poolMat != null)
                     {
                         q.poolMat.SetColor("_Color", new Color(neon.r, neon.g, neon.b, 0.62f * a));
                         bool on = a > 0.01f;
-                        if ((Object)q.mjPool != (Object)null)
+                        if (q.mjPool != null)
                         {
                             if (q.mjPool.gameObject.activeSelf != on)
                             {
@@ -2624,8 +2622,7 @@ namespace JalmeNex
                 // The Smooth Criminal wash swings between 35% and 100% with the flash level, and
                 // the rims between 60% and 100%. The scale is applied to each lamp's first-seen
                 // intensity.
-                float lv = 0.35f + 0.65f * flash;
-                SetLampLevel(q.wash, lv);
+                SetLampLevel(q.wash, 0.35f + 0.65f * flash);
                 SetLampLevel(q.rimLeft, 0.6f + 0.4f * flash);
                 SetLampLevel(q.rimRight, 0.6f + 0.4f * flash);
             }
@@ -2777,12 +2774,12 @@ namespace JalmeNex
 
             // The clip is sampled within [0, Length - 0.05], so times past its end hold the last
             // pose.
-            x.clip.Sample(Mathf.Clamp(local, 0f, x.clip.Length - 0.05f), pose2);
-            pose2.Solve(fkPos, fkRot);
+            x.clip.Sample(Mathf.Clamp(local, 0f, x.clip.Length - 0.05f), dancerPose);
+            dancerPose.Solve(fkPos, fkRot);
             // The joints are copied out before Apply. The shadow job reads x.fkP and x.fkR later,
             // and fkPos and fkRot are reused by the next dancer.
-            Array.Copy(fkPos, x.fkP, 17);
-            Array.Copy(fkRot, x.fkR, 17);
+            Array.Copy(fkPos, x.fkP, Rig.Count);
+            Array.Copy(fkRot, x.fkR, Rig.Count);
             x.posed = true;
             x.body.Apply(fkPos, fkRot);
 
@@ -2923,8 +2920,8 @@ namespace JalmeNex
             /// </summary>
             public float from = -1f;
             public float to = 1e9f;
-            public readonly Vector3[] fkP = new Vector3[17];
-            public readonly Quaternion[] fkR = new Quaternion[17];
+            public readonly Vector3[] fkP = new Vector3[Rig.Count];
+            public readonly Quaternion[] fkR = new Quaternion[Rig.Count];
         }
 
         private sealed class Production
@@ -2974,7 +2971,7 @@ namespace JalmeNex
             /// The world unit adds the 1.35 performer scale: about 0.1075 m for Billie Jean and
             /// 0.1006 m for Smooth Criminal.
             /// </summary>
-            public float WorldPerUnit => ModelPerUnit * 1.35f;
+            public float WorldPerUnit => ModelPerUnit * Rig.WorldScale;
 
             public readonly List<int> movingParts = new List<int>();
             public readonly List<UvScroll> uvScrolls = new List<UvScroll>();
