@@ -1026,7 +1026,7 @@ namespace JalmeNex
             {
                 return FarAwaySpot();
             }
-            Vector3 eye = Cam(p);
+            Vector3 playerEye = Cam(p);
             List<Vector3> ok = new List<Vector3>();
             // Up to twice the node count, capped at 90 random draws; nodes can repeat.
             int tries = Mathf.Min(90, nodes.Length * 2);
@@ -1044,7 +1044,7 @@ namespace JalmeNex
                     continue;
                 }
                 // only where he is NOT standing in the open staring at them
-                if (Clear(q + Vector3.up * 2f, eye))
+                if (Clear(q + Vector3.up * 2f, playerEye))
                 {
                     continue;
                 }
@@ -1153,8 +1153,8 @@ namespace JalmeNex
             }
 
             // prefer real scrap over tools
-            List<GrabbableObject> big = new List<GrabbableObject>();
-            List<GrabbableObject> small = new List<GrabbableObject>();
+            List<GrabbableObject> scrap = new List<GrabbableObject>();
+            List<GrabbableObject> tools = new List<GrabbableObject>();
             foreach (GrabbableObject g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
             {
                 if (!RaidItemOk(g))
@@ -1163,16 +1163,16 @@ namespace JalmeNex
                 }
                 if (g.itemProperties.isScrap)
                 {
-                    big.Add(g);
+                    scrap.Add(g);
                 }
                 else
                 {
-                    small.Add(g);
+                    tools.Add(g);
                 }
             }
             // Picks scrap 75% of the time when both kinds exist, and always the non-empty list
             // otherwise.
-            List<GrabbableObject> found = big.Count > 0 && (small.Count == 0 || UnityEngine.Random.value < 0.75f) ? big : small;
+            List<GrabbableObject> found = scrap.Count > 0 && (tools.Count == 0 || UnityEngine.Random.value < 0.75f) ? scrap : tools;
             if (found.Count == 0)
             {
                 return false;
@@ -1402,27 +1402,27 @@ namespace JalmeNex
             {
                 case EvSync:
                     {
-                        int ns = b[9];
+                        int newState = b[9];
                         // State bytes above StRaid are ignored so a bad packet cannot index past
                         // the five behaviour states.
-                        if (IsServer || ns > StRaid)
+                        if (IsServer || newState > StRaid)
                         {
                             break; // never let a sync yank the host around
                         }
                         targetId = (sbyte)b[10];
                         atShip = b[11] != 0;
-                        if (ns != scState)
+                        if (newState != scState)
                         {
-                            scState = ns;
+                            scState = newState;
                             // Backdates the state start by the host's elapsed time so a
                             // late-joining client's StateAge and dance timing line up with the
                             // host.
                             stateStart = Time.time - Mathf.Max(0f, BitConverter.ToSingle(b, 12));
-                            if (currentBehaviourStateIndex != ns)
+                            if (currentBehaviourStateIndex != newState)
                             {
-                                SwitchToBehaviourStateOnLocalClient(ns);
+                                SwitchToBehaviourStateOnLocalClient(newState);
                             }
-                            OnStateEntered(ns);
+                            OnStateEntered(newState);
                         }
                         break;
                     }
@@ -1435,7 +1435,6 @@ namespace JalmeNex
                         PlayerControllerB p = who >= 0 ? PlayerById(who) : null;
                         GrabbableObject g = itemId != ulong.MaxValue ? ItemById(itemId) : null;
 
-                        // the caught player's own machine applies damage, knockback and fear
                         PlayerControllerB me = LocalPlayer;
                         bool showing = false;
                         Vector3 knock = Vector3.zero;
@@ -1552,24 +1551,24 @@ namespace JalmeNex
                         }
                         if (spin)
                         {
-                            int sdmg = b[22];
-                            float sr = BitConverter.ToSingle(b, 23);
-                            PlayerControllerB q = LocalPlayer;
-                            if (q != null && !q.isPlayerDead && q.isPlayerControlled && sdmg > 0)
+                            int spinDamage = b[22];
+                            float spinRadius = BitConverter.ToSingle(b, 23);
+                            PlayerControllerB me = LocalPlayer;
+                            if (me != null && !me.isPlayerDead && me.isPlayerControlled && spinDamage > 0)
                             {
-                                Vector3 d = q.transform.position - at;
-                                if (Flat(d).magnitude < sr && Mathf.Abs(d.y) < 2.5f)
+                                Vector3 d = me.transform.position - at;
+                                if (Flat(d).magnitude < spinRadius && Mathf.Abs(d.y) < 2.5f)
                                 {
                                     Vector3 push = Flat(d).sqrMagnitude > 0.01f ? Flat(d).normalized : -transform.forward;
-                                    if (WouldKill(q, sdmg) && Plugin.ScShowEnabled.Value)
+                                    if (WouldKill(me, spinDamage) && Plugin.ScShowEnabled.Value)
                                     {
-                                        ToShow(q, sdmg, CauseOfDeath.Kicking, push * 8f);
+                                        ToShow(me, spinDamage, CauseOfDeath.Kicking, push * 8f);
                                     }
                                     else
                                     {
-                                        Hurt(q, sdmg, CauseOfDeath.Kicking, push * 8f);
+                                        Hurt(me, spinDamage, CauseOfDeath.Kicking, push * 8f);
                                     }
-                                    q.externalForceAutoFade += push * 16f + Vector3.up * 4f;
+                                    me.externalForceAutoFade += push * 16f + Vector3.up * 4f;
                                     try
                                     {
                                         HUDManager.Instance.ShakeCamera(ScreenShakeType.Small);
@@ -1646,7 +1645,7 @@ namespace JalmeNex
                         bool ship = b[21] != 0;
                         // Clamped to 8 so a bad count byte cannot read past the 96-byte buffer.
                         int n = Mathf.Min(8, (int)b[22]);
-                        int base_ = b[23];
+                        int firstIndex = b[23];
                         List<GrabbableObject> items = new List<GrabbableObject>();
                         for (int i = 0; i < n; i++)
                         {
@@ -1656,7 +1655,7 @@ namespace JalmeNex
                                 items.Add(g);
                             }
                         }
-                        DropLocal(items, at, ship, base_);
+                        DropLocal(items, at, ship, firstIndex);
                         break;
                     }
             }
