@@ -70,8 +70,8 @@ namespace JalmeNex
             // false until then.
             if (modelRoot == null) return; // not instantiated yet — retry next frame
 
-            bones = new Transform[17];
-            for (int i = 0; i < 17; i++)
+            bones = new Transform[Rig.Count];
+            for (int i = 0; i < Rig.Count; i++)
             {
                 bones[i] = FindDeep(modelRoot, Rig.Names[i]);
                 if (bones[i] == null) return;
@@ -146,13 +146,12 @@ namespace JalmeNex
             var m = mode;
             if (mode == Anim.Walk && speed < 0.35f) m = Anim.Idle;
 
-            const float curve = 1.35f;
             float scale = 0f;
             switch (m)
             {
-                case Anim.Walk:     scale = Mathf.Min(speed / (1.04f * curve), 2.4f); break;
-                case Anim.Sneak:    scale = Mathf.Min(speed / (0.68f * curve), 2.7f); break;
-                case Anim.Moonwalk: scale = Mathf.Min(speed / (0.84f * curve), 1.9f); break;
+                case Anim.Walk:     scale = Mathf.Min(speed / (1.04f * Rig.WorldScale), 2.4f); break;
+                case Anim.Sneak:    scale = Mathf.Min(speed / (0.68f * Rig.WorldScale), 2.7f); break;
+                case Anim.Moonwalk: scale = Mathf.Min(speed / (0.84f * Rig.WorldScale), 1.9f); break;
             }
             // Stride phase advances in proportion to speed over a per-mode stride length; for
             // example, walking at 2.8 gives 2.8 / 1.404, about 2 cycles per second, capped at 2.4.
@@ -182,9 +181,9 @@ namespace JalmeNex
                 inp.beat = beat;
                 // Side-step direction in the body's own frame.
                 var ll = transform.InverseTransformDirection(leanWorld);
-                // Lean is divided by the same curve factor that root motion is later multiplied
+                // Lean is divided by the same world scale that root motion is later multiplied
                 // by, so both share one scale.
-                inp.lean = new Vector3(ll.x / curve, 0f, ll.z / curve);
+                inp.lean = new Vector3(ll.x / Rig.WorldScale, 0f, ll.z / Rig.WorldScale);
 
                 if (lookTarget != null)
                 {
@@ -197,9 +196,8 @@ namespace JalmeNex
                     // stay at zero, which leaves the head unturned.
                     if (flat > 0.05f)
                     {
-                        // 57.29578 converts radians to degrees.
-                        inp.lookYaw = Mathf.Atan2(to.x, to.z) * 57.29578f;
-                        inp.lookPitch = -Mathf.Atan2(to.y, flat) * 57.29578f;
+                        inp.lookYaw = Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg;
+                        inp.lookPitch = -Mathf.Atan2(to.y, flat) * Mathf.Rad2Deg;
                     }
                 }
 
@@ -218,9 +216,9 @@ namespace JalmeNex
 
             // Writes assume every one of the 17 bones was found, which Bind guarantees before it
             // sets bound.
-            for (int i = 0; i < 17; i++) bones[i].localRotation = cur.rot[i];
-            bones[0].localPosition = cur.hipsPos;
-            modelRoot.localPosition = cur.rootPos * curve;
+            for (int i = 0; i < Rig.Count; i++) bones[i].localRotation = cur.rot[i];
+            bones[Rig.Hips].localPosition = cur.hipsPos;
+            modelRoot.localPosition = cur.rootPos * Rig.WorldScale;
             modelRoot.localRotation = cur.rootRot;
 
             // Hair trails the head, eased toward a blend of the head and body rotations.
@@ -229,7 +227,7 @@ namespace JalmeNex
                 // While dead, the hair weight slides from 0.8 to 0.1 over 0.8 seconds, so the hair
                 // follows the falling head more closely.
                 float k = m == Anim.Dead ? Mathf.Lerp(0.8f, 0.1f, Mathf.Clamp01(stateTime / 0.8f)) : 0.8f;
-                var want = Quaternion.Slerp(bones[4].rotation, transform.rotation, k);
+                var want = Quaternion.Slerp(bones[Rig.Head].rotation, transform.rotation, k);
                 // The first frame snaps the hair to its target so it does not swing in from
                 // identity.
                 if (!hairInit) { hairRot = want; hairInit = true; }

@@ -634,14 +634,14 @@ namespace JalmeNex
             {
                 // If both the current spot and the hiding spot can see the camera again, the lean
                 // is no longer needed to keep it in view, so the peek ends.
-                bool stillHidden = SeesFrom(transform.position, cam) && SeesFrom(hidePos, cam);
+                bool seenWithoutLean = SeesFrom(transform.position, cam) && SeesFrom(hidePos, cam);
                 bool reached = Vector3.Distance(transform.position, feet) < 2.4f;
                 if (Clear(HeadPos(), cam)) peekBlindTimer = 0f;
                 else peekBlindTimer += AIIntervalTime;
 
                 // The peek also ends if the target came within 2.4 units or the head has lost
                 // sight of the camera for more than 1.2 s.
-                if (stillHidden || reached || peekBlindTimer > WindupTime)
+                if (seenWithoutLean || reached || peekBlindTimer > WindupTime)
                 {
                     // The peek is over: he steps back behind the corner and plans again.
                     StopPeek();
@@ -815,13 +815,13 @@ namespace JalmeNex
                     // units. More overshoot means a shorter back-off, since the lean then reaches
                     // further.
                     float lean = Mathf.Max(0.3f, MaxLean - Mathf.Clamp(Plugin.PeekOvershoot.Value, 0f, MaxLean));
-                    float roomHide = Mathf.Max(0f, hi - lean);
-                    hide = PointAt(roomHide);
+                    float hideS = Mathf.Max(0f, hi - lean);
+                    hide = PointAt(hideS);
                     // Step the hiding spot back along the path until it is out of sight.
-                    for (int i = 0; i < 4 && roomHide > 0f && SeesFrom(hide, cam); i++)
+                    for (int i = 0; i < 4 && hideS > 0f && SeesFrom(hide, cam); i++)
                     {
-                        roomHide = Mathf.Max(0f, roomHide - 0.4f);
-                        hide = PointAt(roomHide);
+                        hideS = Mathf.Max(0f, hideS - 0.4f);
+                        hide = PointAt(hideS);
                     }
                     // If even the backed-off spot is visible, the plan is treated as "in sight" so
                     // Replan looks for cover instead.
@@ -924,9 +924,8 @@ namespace JalmeNex
                 Plugin.Log.LogInfo("Scared off " + timesFled + " of " + nerve + " times.");
             }
 
-            Vector3 from = by != null ? by.transform.position
+            fleeFrom = by != null ? by.transform.position
                 : (target != null ? target.transform.position : transform.position + transform.forward);
-            fleeFrom = from;
             StopSearch(currentSearch, true);
             peeking = false;
             leanWorld = Vector3.zero;
@@ -1082,11 +1081,11 @@ namespace JalmeNex
 
         private float ChaseSpeed(float age)
         {
-            float target = this.target != null ? this.target.movementSpeed : 4.6f;
+            float baseSpeed = target != null ? target.movementSpeed : 4.6f;
             // The chase speed follows the target's movement speed. Values outside 1..20 are
             // replaced by 4.6.
-            if (target < 1f || target > 20f) target = 4.6f;
-            return target * SpeedFactor(age);
+            if (baseSpeed < 1f || baseSpeed > 20f) baseSpeed = 4.6f;
+            return baseSpeed * SpeedFactor(age);
         }
 
         private void UpdateChase(float dt)
@@ -1161,8 +1160,8 @@ namespace JalmeNex
             if (damage <= 0) return;
 
             // Pushes the player away from him and upward.
-            Vector3 momentum = Flat(player.transform.position - transform.position);
-            Vector3 fling = momentum.normalized * 5f + Vector3.up * 2f;
+            Vector3 away = Flat(player.transform.position - transform.position);
+            Vector3 fling = away.normalized * 5f + Vector3.up * 2f;
 
             // A lethal blow may be staged as a show instead.
             if (damage >= 100 || player.health - damage <= 0)
@@ -1231,15 +1230,15 @@ namespace JalmeNex
 
         // ----------------------------------------------------------------- client: network + sound
 
-        internal void ApplySync(int state, bool isPeeking, bool isRelentless, int target, int chases, Vector3 lean, float stateAge)
+        internal void ApplySync(int state, bool isPeeking, bool isRelentless, int newTargetId, int chases, Vector3 lean, float stateAge)
         {
             if (!refsReady) EnsureRefs();
             // Only states 0..3 exist in enemyBehaviourStates, so any other value is dropped rather
             // than indexing past the array.
-            if (state < 0 || state > 3) return;
+            if (state < StRoam || state > StChase) return;
             peeking = isPeeking;
             relentless = isRelentless;
-            targetId = target;
+            targetId = newTargetId;
             chaseCount = chases;
             leanWorld = lean;
             // stateStart is reset only on an actual state change. Periodic syncs of the same state
@@ -1277,8 +1276,8 @@ namespace JalmeNex
             if (local != null && !local.isPlayerDead && local.isPlayerControlled)
             {
                 // The player who spotted him, or anyone who can see him, gets a fright and a camera shake.
-                bool close = (int)local.playerClientId == playerId || local.HasLineOfSightToPosition(HeadPos(), 70f, 50);
-                if (close)
+                bool frightened = (int)local.playerClientId == playerId || local.HasLineOfSightToPosition(HeadPos(), 70f, 50);
+                if (frightened)
                 {
                     local.JumpToFearLevel(1f);
                     try { HUDManager.Instance.ShakeCamera(ScreenShakeType.Small); } catch (Exception) { }
@@ -1379,8 +1378,8 @@ namespace JalmeNex
             local.isSprinting = false;
             try
             {
-                var camTransform = local.gameplayCamera;
-                Vector3 toHead = transform.position + Vector3.up * 2.15f - camTransform.transform.position;
+                var playerCam = local.gameplayCamera;
+                Vector3 toHead = transform.position + Vector3.up * 2.15f - playerCam.transform.position;
                 float flat = Mathf.Sqrt(toHead.x * toHead.x + toHead.z * toHead.z);
                 // If the camera is essentially at his head, the angles below would be undefined,
                 // so the frame is skipped.
@@ -1396,7 +1395,7 @@ namespace JalmeNex
                 // clamped to ±80° so the view never flips past vertical.
                 float wantX = Mathf.Clamp(-Mathf.Atan2(toHead.y, Mathf.Max(flat, 0.001f)) * Mathf.Rad2Deg, -80f, 80f);
                 // cameraUp holds the player's look pitch; keep it in step with the camera.
-                var lp = camTransform.transform.localEulerAngles;
+                var lp = playerCam.transform.localEulerAngles;
                 // localEulerAngles returns 0..360, so this maps it to -180..180 before lerping.
                 // Otherwise 350° would lerp the long way round to -10°.
                 float cur = lp.x > 180f ? lp.x - 360f : lp.x;
@@ -1408,7 +1407,7 @@ namespace JalmeNex
                 // Writes cameraUp before the transform so both agree on the new pitch. If only the
                 // transform were set, the player's look update could overwrite it next frame.
                 if (CameraUpField != null) CameraUpField.SetValue(local, newPitch);
-                camTransform.transform.localEulerAngles = new Vector3(newPitch, lp.y, lp.z);
+                playerCam.transform.localEulerAngles = new Vector3(newPitch, lp.y, lp.z);
             }
             catch (Exception) { }
         }
