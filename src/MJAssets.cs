@@ -4,9 +4,7 @@ using Unity.Netcode;
 using System;
 using System.Reflection;
 using System.Text;
-using System.IO;
 using System.Collections.Generic;
-using System.Linq;
 using System.Security.Cryptography;
 using UnityEngine.AI;
 
@@ -184,7 +182,7 @@ namespace JalmeNex {
             NavMeshAgent agent; Transform eye; GameObject col;
             // Variant 1 selects the Smooth Criminal mesh, the pinstripe material and the
             // GrabTarget bone in BuildModel.
-            GameObject body = BuildBody("SmoothCriminalEnemy", eid, 1,
+            GameObject body = BuildBody("SmoothCriminalEnemy", eid, Rig.VariantSC,
                 "Smooth Criminal", "Hold on to your stuff.", out agent, out eye, out col);
 
             AudioSource voice = MakeAudio(body.transform, "Voice", 2.5f, 4f, 34f, true);
@@ -256,7 +254,7 @@ namespace JalmeNex {
 
             // Visual, animated skeleton
             Transform eye;
-            BuildModel(body.transform, enemyLayer, out eye, 0);
+            BuildModel(body.transform, enemyLayer, out eye, Rig.VariantST);
 
             // Player hitbox
             var col = new GameObject("Collision");
@@ -357,8 +355,7 @@ namespace JalmeNex {
 
             // Hit relay
             body.AddComponent<MJAnimator>();
-            var hit = col.AddComponent<EnemyAICollisionDetect>();
-            hit.mainScript = ai;
+            col.AddComponent<EnemyAICollisionDetect>().mainScript = ai;
 
             Prefab = body;
         }
@@ -451,7 +448,7 @@ namespace JalmeNex {
                 Rig.UseImportedHead(headOk ? Plugin.Head : null);
             }
 
-            bool sc = variant == 1;   // Smooth Criminal: own mesh and materials
+            bool sc = variant == Rig.VariantSC;   // Smooth Criminal: own mesh and materials
             // The white hat atlas is only tried when the regular head loaded, so the two variants
             // never mix the imported head with the built-in one.
             if (sc && headOk && headTexSc == null) {
@@ -465,7 +462,7 @@ namespace JalmeNex {
 
             var model = new GameObject(ModelName);
             model.transform.SetParent(root, false);
-            model.transform.localScale = new Vector3(1.35f, 1.35f, 1.35f);
+            model.transform.localScale = new Vector3(Rig.WorldScale, Rig.WorldScale, Rig.WorldScale);
             model.layer = layer;
             // Bones
             var bones = MakeSkeleton(model.transform, layer);
@@ -479,7 +476,7 @@ namespace JalmeNex {
                 // planar UVs from object position, and everything else gets a palette lookup.
                 if (md.uv[i].x >= 0f) {
                     uvs.Add(md.uv[i]);
-                } else if (md.vmat[i] == 2) {
+                } else if (md.vmat[i] == Rig.MatSequin) {
                     var sv = md.verts[i];
                     // Planar projection at 3.2 repeats per unit. The sequin texture uses Repeat
                     // wrapping, so values above 1 tile.
@@ -527,8 +524,8 @@ namespace JalmeNex {
             // The eighteen bones are the 17 rig bones plus the hair. The bind poses are taken
             // while the skeleton is still in its rest pose, so they must be computed before
             // anything moves a bone.
-            var bindPoses = new Matrix4x4[18];
-            for (int i = 0; i < 18; i++)
+            var bindPoses = new Matrix4x4[Rig.SkinBoneCount];
+            for (int i = 0; i < Rig.SkinBoneCount; i++)
                 bindPoses[i] = bones[i].worldToLocalMatrix * bodyGo.transform.localToWorldMatrix;
             mesh.bindposes = bindPoses;
             mesh.RecalculateBounds();
@@ -547,7 +544,7 @@ namespace JalmeNex {
             if (sc) {
                 var grab = new GameObject(GrabName) { layer = layer };
                 // Bone 10 carries the grab point. The AI finds it by GrabName.
-                grab.transform.SetParent(bones[10], false);
+                grab.transform.SetParent(bones[Rig.RHand], false);
                 grab.transform.localPosition = new Vector3(0f, -0.11f, 0.035f);
                 grab.transform.localRotation = Quaternion.identity;
             }
@@ -571,8 +568,8 @@ namespace JalmeNex {
 
         // Bones placed at their rest positions relative to their parents; the hair bone hangs off the head.
         static Transform[] MakeSkeleton(Transform model, int layer) {
-            var bones = new Transform[18];
-            for (int i = 0; i < 17; i++) {
+            var bones = new Transform[Rig.SkinBoneCount];
+            for (int i = 0; i < Rig.Count; i++) {
                 var go = new GameObject(Rig.Names[i]);
                 go.layer = layer;
                 int p = Rig.Parent[i];
@@ -585,12 +582,12 @@ namespace JalmeNex {
             }
             var hair = new GameObject(HairName);
             hair.layer = layer;
-            hair.transform.SetParent(bones[4], false);
+            hair.transform.SetParent(bones[Rig.Head], false);
             // The hair's local offset is HairPivot minus the head rest position, because it is
             // parented to bone 4.
-            hair.transform.localPosition = Rig.HairPivot - Rig.Rest[4];
+            hair.transform.localPosition = Rig.HairPivot - Rig.Rest[Rig.Head];
             hair.transform.localRotation = Quaternion.identity;
-            bones[17] = hair.transform;
+            bones[Rig.HairBone] = hair.transform;
             return bones;
         }
 
@@ -704,8 +701,8 @@ namespace JalmeNex {
             SetF(bodyMat, 0f, "_Metallic");
             Validate(bodyMat);
 
-            var sil = Rig.Palette[9];
-            var iris = new Color(sil[0], sil[1], sil[2], 1f);
+            var eyeRgb = Rig.Palette[Rig.CEye];
+            var iris = new Color(eyeRgb[0], eyeRgb[1], eyeRgb[2], 1f);
             glowMat = new Material(hdrp);
             glowMat.name = "MJ_Eyes";
             glowMat.hideFlags = HideFlags.HideAndDontSave;
@@ -730,15 +727,15 @@ namespace JalmeNex {
             sequinTex.filterMode = FilterMode.Point;
             sequinTex.wrapMode = TextureWrapMode.Repeat;
             // A fixed seed gives the same sparkle pattern every run and on every client.
-            var nr = new System.Random(1983);
+            var rng = new System.Random(1983);
             var sq = new Color[64 * 64];
             for (int i = 0; i < sq.Length; i++) {
-                double r = nr.NextDouble();
+                double r = rng.NextDouble();
                 // About 9% bright glints (0.75 to 1.0), 9% mid tones (0.22 to 0.37) and 82%
                 // near-black (0.018 to 0.038).
-                float v = r > 0.91 ? 0.75f + 0.25f * (float)nr.NextDouble() :
-                          r > 0.82 ? 0.22f + 0.15f * (float)nr.NextDouble() :
-                                     0.018f + 0.02f * (float)nr.NextDouble();
+                float v = r > 0.91 ? 0.75f + 0.25f * (float)rng.NextDouble() :
+                          r > 0.82 ? 0.22f + 0.15f * (float)rng.NextDouble() :
+                                     0.018f + 0.02f * (float)rng.NextDouble();
                 sq[i] = new Color(v, v, v * 1.04f, 1f);
             }
             sequinTex.SetPixels(sq);

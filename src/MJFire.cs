@@ -1,6 +1,4 @@
 using System;
-using System.Security.Cryptography;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace JalmeNex;
@@ -90,18 +88,17 @@ internal sealed class MJFire : MonoBehaviour
             var go = new GameObject(fire ? "Fire" : "Smoke");
             go.transform.SetParent(transform, false);
             float a = (float)(rnd.NextDouble() * Math.PI * 2);
-            bool firePuffs = fire;
             var dir = new Vector3(Mathf.Cos(a), 0.4f + (float)rnd.NextDouble(), Mathf.Sin(a)).normalized;
             go.transform.localPosition = dir * (0.2f * size);
             // Puffs start at zero scale and appear only once their delay has elapsed in Update.
             go.transform.localScale = Vector3.zero;
             go.AddComponent<MeshFilter>().sharedMesh = sphere;
             var mr = go.AddComponent<MeshRenderer>();
-            mr.sharedMaterial = firePuffs ? fireMat : smokeMat;
+            mr.sharedMaterial = fire ? fireMat : smokeMat;
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             puffs.Add(new Puff
             {
-                t = go.transform, dir = dir, fire = firePuffs,
+                t = go.transform, dir = dir, fire = fire,
                 delay = fire ? 0.08f * (float)rnd.NextDouble() : 0.15f + 0.25f * (float)rnd.NextDouble(),
                 size = (fire ? 1.1f : 1.6f) * (0.7f + 0.6f * (float)rnd.NextDouble()) * size,
                 speed = (fire ? Life : 1.2f) * size,

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using BepInEx.Logging;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -180,8 +179,8 @@ namespace JalmeNex
         public static readonly List<AudioClip> Spotted = new List<AudioClip>();
         public static readonly List<AudioClip> Roam = new List<AudioClip>();
         public static AudioClip Thriller;            // chase music (loops)
-        public static AudioClip Show;                // Culminating stage-show line
-        public static AudioClip Steal;               // Culminating stage-show line
+        public static AudioClip Show;                // stage-show song
+        public static AudioClip Steal;               // the Smooth Criminal's line
         public static AudioClip ScShow;              // Smooth Criminal stage-show song
         public static AudioClip Poof;                // the puff of smoke
         public static bool UsingPlaceholderMusic = true;
@@ -442,27 +441,27 @@ namespace JalmeNex
         {
             // At 118 bpm a step lasts about 0.508 s, so 16 steps make a loop of about 8.1 s,
             // roughly 359k samples.
-            float bar = 60f / bpm;
-            int steps = 16, total = (int)(steps * bar * Rate);
+            float step = 60f / bpm;
+            int steps = 16, total = (int)(steps * step * Rate);
             var data = new float[total];
             // A fixed seed keeps the noise hits the same in every generated loop.
             var rng = new System.Random(7);
             float[] bass = { 55f, 55f, 65.4f, 55f, 49f, 49f, 58.3f, 61.7f, 55f, 55f, 65.4f, 55f, 73.4f, 65.4f, 58.3f, 49f };
             for (int st = 0; st < steps; st++)
             {
-                int start = (int)(st * bar * Rate);
-                int len = (int)(bar * Rate);
+                int start = (int)(st * step * Rate);
+                int len = (int)(step * Rate);
                 for (int i = 0; i < len && start + i < total; i++)
                 {
                     float t = (float)i / Rate, s = 0f;
                     s += Mathf.Sin(2 * Mathf.PI * (48f + 70f * Mathf.Exp(-t * 28f)) * t) * Mathf.Exp(-t * 9f) * 0.75f;
                     // Noise hits fall on odd steps only.
                     if (st % 2 == 1) s += ((float)rng.NextDouble() * 2f - 1f) * Mathf.Exp(-t * 16f) * 0.35f;
-                    float o = t - bar * 0.5f; if (o > 0f) s += ((float)rng.NextDouble() * 2f - 1f) * Mathf.Exp(-o * 60f) * 0.12f;
+                    float o = t - step * 0.5f; if (o > 0f) s += ((float)rng.NextDouble() * 2f - 1f) * Mathf.Exp(-o * 60f) * 0.12f;
                     // The bass envelope restarts every half step, giving two plucks per note.
-                    float st2 = t % (bar * 0.5f);
+                    float pluckT = t % (step * 0.5f);
                     float f = bass[st];
-                    s += (Mathf.Sin(2 * Mathf.PI * f * t) + 0.4f * Mathf.Sin(2 * Mathf.PI * f * 2 * t)) * Mathf.Exp(-st2 * 5f) * 0.32f;
+                    s += (Mathf.Sin(2 * Mathf.PI * f * t) + 0.4f * Mathf.Sin(2 * Mathf.PI * f * 2 * t)) * Mathf.Exp(-pluckT * 5f) * 0.32f;
                     data[start + i] = Mathf.Clamp(s * 0.7f, -1f, 1f);
                 }
             }
