@@ -1,4 +1,3 @@
-using BepInEx.Logging;
 using GameNetcodeStuff;
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,7 @@
 using System;
-using BepInEx.Logging;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
-using UnityEngine;
 
 namespace JalmeNex;
 

@@ -1644,7 +1644,7 @@ namespace JalmeNex
                         Vector3 at = V3(b, 9);
                         bool ship = b[21] != 0;
                         // Clamped to 8 so a bad count byte cannot read past the 96-byte buffer.
-                        int n = Mathf.Min(8, (int)b[22]);
+                        int n = Mathf.Min(8, b[22]);
                         int firstIndex = b[23];
                         List<GrabbableObject> items = new List<GrabbableObject>();
                         for (int i = 0; i < n; i++)
