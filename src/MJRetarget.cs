@@ -143,9 +143,9 @@ namespace JalmeNex
                     // vertices move with the body.
                     binds[i] = (bs[i] != null && index.TryGetValue(bs[i], out k)) ? bones[k] : bones[core.hips];
                 }
-                GameObject go2 = new GameObject(old.name);
-                go2.transform.SetParent(root, false);
-                SkinnedMeshRenderer newer = go2.AddComponent<SkinnedMeshRenderer>();
+                GameObject skinGo = new GameObject(old.name);
+                skinGo.transform.SetParent(root, false);
+                SkinnedMeshRenderer newer = skinGo.AddComponent<SkinnedMeshRenderer>();
                 newer.sharedMesh = old.sharedMesh;
                 newer.bones = binds;
                 newer.rootBone = bones[core.hips];
@@ -338,16 +338,16 @@ namespace JalmeNex
             }
             // Fallback from the mesh bounds; clamping keeps a whole-body bounds from making a head
             // 0.8 units tall.
-            float span2 = Mathf.Clamp(yMax - headCenter.y, 0.08f, 0.8f);
-            headTop = new Vector3(headCenter.x, headCenter.y + span2, headCenter.z + 0.02f);
-            headRadius = Mathf.Clamp(span2 * 0.42f, 0.06f, 0.3f);
+            float boundsSpan = Mathf.Clamp(yMax - headCenter.y, 0.08f, 0.8f);
+            headTop = new Vector3(headCenter.x, headCenter.y + boundsSpan, headCenter.z + 0.02f);
+            headRadius = Mathf.Clamp(boundsSpan * 0.42f, 0.06f, 0.3f);
         }
 
         private static Material[] Materials(Material[] src, Material forced, float glow,
             Dictionary<Material, Material> cache)
         {
-            Material[] host = new Material[src != null ? src.Length : 0];
-            for (int i = 0; i < host.Length; i++)
+            Material[] mats = new Material[src != null ? src.Length : 0];
+            for (int i = 0; i < mats.Length; i++)
             {
                 // A forced material replaces every slot, but the slot count still follows the
                 // source.
@@ -373,9 +373,9 @@ namespace JalmeNex
                     }
                     cache[m] = copy;
                 }
-                host[i] = copy;
+                mats[i] = copy;
             }
-            return host;
+            return mats;
         }
 
         /// <summary>

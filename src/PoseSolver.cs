@@ -64,15 +64,15 @@ namespace JalmeNex
 			// Rest[0..4] are taken to be hips, spine, chest, neck and head in order; each child
 			// position is its parent position plus the parent's model rotation applied to the rest
 			// bone vector.
-			hipsPosM = Rig.Rest[0] + hipsOff;
+			hipsPosM = Rig.Rest[Rig.Hips] + hipsOff;
 			hipsRotM = hipsRot;
-			spinePosM = hipsPosM + hipsRotM * (Rig.Rest[1] - Rig.Rest[0]);
+			spinePosM = hipsPosM + hipsRotM * (Rig.Rest[Rig.Spine] - Rig.Rest[Rig.Hips]);
 			spineRotM = hipsRotM * spineRot;
-			chestPosM = spinePosM + spineRotM * (Rig.Rest[2] - Rig.Rest[1]);
+			chestPosM = spinePosM + spineRotM * (Rig.Rest[Rig.Chest] - Rig.Rest[Rig.Spine]);
 			chestRotM = spineRotM * chestRot;
-			neckPosM = chestPosM + chestRotM * (Rig.Rest[3] - Rig.Rest[2]);
+			neckPosM = chestPosM + chestRotM * (Rig.Rest[Rig.Neck] - Rig.Rest[Rig.Chest]);
 			neckRotM = chestRotM * neckRot;
-			headPosM = neckPosM + neckRotM * (Rig.Rest[4] - Rig.Rest[3]);
+			headPosM = neckPosM + neckRotM * (Rig.Rest[Rig.Head] - Rig.Rest[Rig.Neck]);
 			headRotM = neckRotM * headRot;
 		}
 
@@ -101,7 +101,7 @@ namespace JalmeNex
 		{
 			// The target is moved into chest space because the upper arm is parented to the chest;
 			// 0.36 and 0.33 are the upper and lower arm lengths passed to the solver.
-			M.TwoBone(M.Inv(chestRotM) * (targetModel - ShoulderM(side)), 0.36f, 0.33f,
+			M.TwoBone(M.Inv(chestRotM) * (targetModel - ShoulderM(side)), Rig.UpperArmLen, Rig.LowerArmLen,
 				hintChest, out Vector3 upper, out Vector3 lower);
 			ArmDir(side, upper, lower);
 		}
@@ -123,7 +123,7 @@ namespace JalmeNex
 			int k = I(side);
 			// Hip socket from the realized hips frame; this needs Frames to have run.
 			Vector3 hip = hipsPosM + hipsRotM * (Rig.Rest[side < 0 ? Rig.LUpperLeg : Rig.RUpperLeg] - Rig.Rest[Rig.Hips]);
-			M.TwoBone(M.Inv(hipsRotM) * (ankleModel - hip), 0.42f, 0.4f, kneeHint,
+			M.TwoBone(M.Inv(hipsRotM) * (ankleModel - hip), Rig.ThighLen, Rig.ShinLen, kneeHint,
 				out Vector3 upper, out Vector3 lower);
 			th[k] = M.FromTo(M.Down, upper);
 			// Unlike ArmDir, the lower direction is not normalized here before FromTo.
@@ -222,8 +222,8 @@ namespace JalmeNex
 			for (int side = -1; side <= 1; side += 2)
 			{
 				Vector3 outward = V(side * 0.1f, -1f, 0.03f);
-				Vector3 hint = V(side * 0.05f, -1f, 0.2f + 0.03f * sw);
-				ArmDir(side, outward, hint);
+				Vector3 forearm = V(side * 0.05f, -1f, 0.2f + 0.03f * sw);
+				ArmDir(side, outward, forearm);
 			}
 			// The right foot sits 2 cm ahead for a slightly asymmetric stance.
 			Legs(V(-0.105f, 0.07f, 0f), 0f, V(0.105f, 0.07f, 0.02f), 0f, 9f, 0.12f);
@@ -329,9 +329,9 @@ namespace JalmeNex
 				float lift = 0.05f * M.Sin01(phase + (side > 0 ? 0.5f : 0f));
 				// The hand target is set in chest space so that the hands follow the crouched
 				// torso.
-				Vector3 shoulder = chestPosM + chestRotM * V(side * 0.15f, 0.2f + lift, 0.36f + lift * 0.5f);
+				Vector3 handTarget = chestPosM + chestRotM * V(side * 0.15f, 0.2f + lift, 0.36f + lift * 0.5f);
 				// The elbow hint points out, down and back.
-				ArmIK(side, shoulder, V(side * 0.9f, -0.6f, -0.1f));
+				ArmIK(side, handTarget, V(side * 0.9f, -0.6f, -0.1f));
 				HandModel(side, M.X(-50f) * M.Y(side * 60f));
 			}
 		}
@@ -368,16 +368,16 @@ namespace JalmeNex
 			// rolls vanish anyway.
 			Vector3 d = l > 0.02f ? lean / l : V(1, 0, 0);
 			// Axis perpendicular to the lean direction, used to roll the body toward it.
-			Vector3 leanM = V(d.z, 0, -d.x);
+			Vector3 rollAxis = V(d.z, 0, -d.x);
 			float wobble = PeekWobble * M.Sin01(a.time * 0.27f);
 
 			hipsOff = V(lean.x * PeekHipOffset, -PeekHipDrop * f, lean.z * PeekHipOffset);
-			hipsRot = M.AA(leanM, PeekHipRoll * f);
-			spineRot = M.AA(leanM, PeekSpineRoll * f + wobble);
-			chestRot = M.AA(leanM, PeekSpineRoll * f);
+			hipsRot = M.AA(rollAxis, PeekHipRoll * f);
+			spineRot = M.AA(rollAxis, PeekSpineRoll * f + wobble);
+			chestRot = M.AA(rollAxis, PeekSpineRoll * f);
 			// The neck and head roll back against the lean, keeping the gaze level.
-			neckRot = M.AA(leanM, -PeekNeckRoll * f);
-			headRot = M.AA(leanM, -PeekHeadRoll * f) * M.Z(3f * M.Sin01(a.time * 0.15f)) * M.X(4f);
+			neckRot = M.AA(rollAxis, -PeekNeckRoll * f);
+			headRot = M.AA(rollAxis, -PeekHeadRoll * f) * M.Z(3f * M.Sin01(a.time * 0.15f)) * M.X(4f);
 			Look(ref a, 1f);
 			Frames();
 
@@ -387,10 +387,10 @@ namespace JalmeNex
 			int cover = lean.x >= -0.02f ? 1 : -1, far = -cover;
 			// This hand target is in model space, not chest space, so the bracing hand moves with
 			// the lean offset.
-			Vector3 shoulder = V(lean.x * 1f + cover * 0.27f,
-				1.34f + 0.01f * M.Sin01(a.time * 0.2f), lean.z * 1f + 0.17f);
-			ArmIK(cover, shoulder, V(cover * 0.5f, -1f, -0.3f));
-			HandModel(cover, Claw((cover), 20f));
+			Vector3 handTarget = V(lean.x + cover * 0.27f,
+				1.34f + 0.01f * M.Sin01(a.time * 0.2f), lean.z + 0.17f);
+			ArmIK(cover, handTarget, V(cover * 0.5f, -1f, -0.3f));
+			HandModel(cover, Claw(cover, 20f));
 			ArmDir(far, V(far * 0.06f, -1f, -0.04f), V(far * -0.1f, -0.95f, 0.3f));
 		}
 
@@ -490,10 +490,10 @@ namespace JalmeNex
 			float up = M.Smooth(a.stateTime / 1.05f);
 			// The head and neck lift only in the last quarter of the 1.05 s rise.
 			float late = M.Smooth(0.75f, 1f, a.stateTime / 1.05f);
-			float shoulder = (1f - up) * 4f * M.Sin01(a.time * 7f);    // tremble, fading as it rises
+			float tremble = (1f - up) * 4f * M.Sin01(a.time * 7f);    // tremble, fading as it rises
 			hipsOff = V(0, M.Lerp(-0.24f, -0.09f, up), 0);
 			hipsRot = M.X(M.Lerp(14f, 2f, up));
-			spineRot = M.X(M.Lerp(34f, 6f, up)) * M.Z(shoulder);
+			spineRot = M.X(M.Lerp(34f, 6f, up)) * M.Z(tremble);
 			chestRot = M.X(M.Lerp(22f, 4f, up));
 			neckRot = M.X(M.Lerp(22f, -4f, late));
 			headRot = M.X(M.Lerp(28f, -8f, late)) * M.Z(M.Lerp(0f, -14f, late));
@@ -506,10 +506,10 @@ namespace JalmeNex
 			for (int side = -1; side <= 1; side += 2)
 			{
 				Vector3 forward = M.Lerp(V(side * 0.12f, -1, 0.1f), V(side * 0.3f, -0.35f, 0.85f), up);
-				Vector3 hint = M.Lerp(V(side * 0.04f, -1, 0.2f), V(side * 0.05f, 0.45f, 0.9f), up);
-				ArmDir(side, forward, hint);
+				Vector3 forearm = M.Lerp(V(side * 0.04f, -1, 0.2f), V(side * 0.05f, 0.45f, 0.9f), up);
+				ArmDir(side, forward, forearm);
 				// The hands blend from rest into claws as the body rises.
-				HandModel(side, M.Slerp(M.Id, Claw((side), 35f), up));
+				HandModel(side, M.Slerp(M.Id, Claw(side, 35f), up));
 			}
 		}
 
@@ -521,7 +521,7 @@ namespace JalmeNex
 			// A floored modulo, so negative beats still land in 0..16.
 			float c = bt - 16f * Mathf.Floor(bt / 16f);        // beat within the 16-beat loop
 			float kick = M.Pulse(bt, 5.5f);
-			int bar = (int)Mathf.Floor(c);
+			int beatIndex = (int)Mathf.Floor(c);
 			float step = bt * 0.5f;
 			float push = 0.05f * kick;
 			float sw = M.Sin01(step);
@@ -533,7 +533,7 @@ namespace JalmeNex
 			if (c < 8f) // stage 1 Shuffle
 			{
 				// The sign flips every two beats: beats 0-1 give +1 and 2-3 give -1.
-				int sgn = (bar / 2 % 2 == 0) ? 1 : -1;  // side alternates every two beats
+				int sgn = (beatIndex / 2 % 2 == 0) ? 1 : -1;  // side alternates every two beats
 				hipsOff = V(-sgn * 0.035f - 0.015f * sw, -0.105f - push, 0);
 				hipsRot = M.Y(-sgn * 6f) * M.Z(sgn * 4f);
 				spineRot = M.Y(sgn * 9f) * M.Z(-sgn * 6f) * M.X(5f);
@@ -555,7 +555,7 @@ namespace JalmeNex
 			else if (c < 12f) // stage 2 Floor pose
 			{
 				// In the floor pose the side flips every beat.
-				int sgn = (bar % 2 == 0) ? 1 : -1;
+				int sgn = (beatIndex % 2 == 0) ? 1 : -1;
 				hipsOff = V(sgn * 0.03f, -0.115f - push, -0.01f);
 				hipsRot = M.Z(-sgn * 4f);
 				spineRot = M.X(12f) * M.Z(sgn * 5f);
@@ -577,20 +577,20 @@ namespace JalmeNex
 			else // stage 3 Vogue
 			{
 				// The vogue alternates each beat between arms up and arms out.
-				bool left = bar % 2 == 0;
-				hipsOff = V(0, (left ? -0.07f : -0.15f) - push, left ? 0.02f : -0.02f);
-				hipsRot = M.X(left ? -4f : 6f);
-				spineRot = M.X(left ? -7f : 14f);
-				chestRot = M.X(left ? -7f : 10f);
-				neckRot = M.X(left ? -8f : 6f);
-				headRot = M.X(left ? -14f : 12f) * M.Z(left ? 0f : 8f);
+				bool armsUp = beatIndex % 2 == 0;
+				hipsOff = V(0, (armsUp ? -0.07f : -0.15f) - push, armsUp ? 0.02f : -0.02f);
+				hipsRot = M.X(armsUp ? -4f : 6f);
+				spineRot = M.X(armsUp ? -7f : 14f);
+				chestRot = M.X(armsUp ? -7f : 10f);
+				neckRot = M.X(armsUp ? -8f : 6f);
+				headRot = M.X(armsUp ? -14f : 12f) * M.Z(armsUp ? 0f : 8f);
 				Look(ref a, 0.25f);
 
 				Frames();
 
 				for (int side = -1; side <= 1; side += 2)
 				{
-					if (left)          // arms straight up
+					if (armsUp)          // arms straight up
 					{
 						// The targets are given in model space, so they do not follow the hips
 						// offset.
@@ -602,7 +602,7 @@ namespace JalmeNex
 					{
 						Vector3 target = V(side * 0.62f, 1.12f, 0.12f);
 						ArmIK(side, target, V(side * 0.6f, 0.3f, -1f));
-						HandModel(side, M.Z((side * 35f)) * M.X(-20f));
+						HandModel(side, M.Z(side * 35f) * M.X(-20f));
 					}
 				}
 			}

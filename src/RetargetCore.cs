@@ -325,31 +325,31 @@ public sealed class RetargetCore
             c.align[k] = M.Id;
         }
 
-        c.driver[hips] = 0; // hips
+        c.driver[hips] = Rig.Hips;
         // Every spine bone up to and including chestAt is driven. The chest bone gets the
         // upper-body slot and those below it get the body slot.
         for (int i = 0; i <= chestAt && i < spineUp.Count; i++)
         {
-            c.driver[spineUp[i]] = spineUp[i] == c.chest ? 2 : 1; // upper body : body
+            c.driver[spineUp[i]] = spineUp[i] == c.chest ? Rig.Chest : Rig.Spine;
         }
         if (c.neck >= 0)
         {
-            c.driver[c.neck] = 3; // neck
+            c.driver[c.neck] = Rig.Neck;
         }
         if (c.head >= 0)
         {
-            c.driver[c.head] = 4; // head
+            c.driver[c.head] = Rig.Head;
         }
 
-        c.SetLimb(c.legL, pos, 11, 12, 13);
-        c.SetLimb(c.legR, pos, 14, 15, 16);
+        c.SetLimb(c.legL, pos, Rig.LUpperLeg, Rig.LLowerLeg, Rig.LFoot);
+        c.SetLimb(c.legR, pos, Rig.RUpperLeg, Rig.RLowerLeg, Rig.RFoot);
         if (c.armL != null)
         {
-            c.SetLimb(c.armL, pos, 5, 6, 7);
+            c.SetLimb(c.armL, pos, Rig.LUpperArm, Rig.LLowerArm, Rig.LHand);
             // Runs after SetLimb, so Collar only fills in the gaps above the arm root and never
             // overwrites the arm drivers.
             c.Collar(collarL, c.armL[0]);
-            c.SetLimb(c.armR, pos, 8, 9, 10);
+            c.SetLimb(c.armR, pos, Rig.RUpperArm, Rig.RLowerArm, Rig.RHand);
             c.Collar(collarR, c.armR[0]);
         }
 
@@ -366,7 +366,7 @@ public sealed class RetargetCore
         }
         // Offset between this rig's scaled hips and the reference hips in Rig.Rest[0]; Solve adds
         // it to the driven hips position.
-        c.hipsOffset = c.restPos[hips] - Rig.Rest[0];
+        c.hipsOffset = c.restPos[hips] - Rig.Rest[Rig.Hips];
 
         // parents-first walk order = bones sorted by depth
         int[] depth = new int[n];
@@ -621,7 +621,7 @@ public sealed class RetargetCore
         {
             if (driver[x] < 0)
             {
-                driver[x] = 2; // upper body
+                driver[x] = Rig.Chest;
             }
             x = parent[x];
         }
@@ -635,12 +635,12 @@ public sealed class RetargetCore
     public void Solve(Vector3[] fkPos, Quaternion[] fkRot)
     {
         // world rotation of a carried bone outside the hips = hips world rot * align
-        Quaternion hipsFinal = fkRot[0] * align[hips];
+        Quaternion hipsFinal = fkRot[Rig.Hips] * align[hips];
 
         D[hips] = hipsFinal;
         // The hips position is taken from fkPos[0] plus the rig offset; fkPos is not read for any
         // other bone.
-        P[hips] = fkPos[0] + hipsOffset;
+        P[hips] = fkPos[Rig.Hips] + hipsOffset;
 
         for (int k = 0; k < order.Length; k++)
         {

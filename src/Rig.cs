@@ -156,7 +156,7 @@ namespace JalmeNex
             if (head == null) return;          // bake the cartoon head; keep its grips
             // The file stores the grip in model space; subtracting the head bone's rest position
             // makes it head-relative like the default.
-            BrimGrip   = head.brimGrip - Rest[4];
+            BrimGrip   = head.brimGrip - Rest[Head];
             HairPivot  = head.hairPivot;
             // Replaces the skin slot in the shared palette, so the body's skin parts are coloured
             // the same as the imported head.
