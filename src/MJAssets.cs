@@ -537,7 +537,7 @@ namespace JalmeNex {
             var smr = bodyGo.AddComponent<SkinnedMeshRenderer>();
             smr.sharedMesh = mesh;
             smr.bones = bones;
-            smr.rootBone = bones[0];
+            smr.rootBone = bones[Rig.Hips];
             smr.sharedMaterials = sc
                 ? new[] { bodyMat, glowMat, pinMat, headMatSc }
                 : new[] { bodyMat, glowMat, sequinMat, headMat };
@@ -656,7 +656,7 @@ namespace JalmeNex {
             var smr = body.AddComponent<SkinnedMeshRenderer>();
             smr.sharedMesh = sc ? scMesh : bodyMesh;
             smr.bones = p.bones;
-            smr.rootBone = p.bones[0];
+            smr.rootBone = p.bones[Rig.Hips];
             smr.sharedMaterials = mats;
             smr.localBounds = new Bounds(new Vector3(0f, 0.1f, 0f), new Vector3(3.4f, 3.6f, 3.4f));
             smr.updateWhenOffscreen = false;

@@ -2244,13 +2244,13 @@ namespace JalmeNex
                 b[i].localRotation = pose.rot[i];
             }
 
-            b[0].localPosition = pose.hipsPos;
+            b[Rig.Hips].localPosition = pose.hipsPos;
 
             // Bone 17 lags smoothly toward a blend of bone 4 and the model's facing.
             Transform hair = b[Rig.HairBone];
             // The target is 80% of the way from bone 4's rotation to the model's own facing, so
             // bone 17 mostly keeps the body's heading and only partly follows bone 4.
-            Quaternion want = Quaternion.Slerp(b[4].rotation, q.performer.model.rotation, 0.8f);
+            Quaternion want = Quaternion.Slerp(b[Rig.Head].rotation, q.performer.model.rotation, 0.8f);
             // On the first Drive of each show, the smoothed rotation snaps to its target so it
             // does not swing in from the last show's final pose.
             if (!q.hairInit)
@@ -2265,7 +2265,7 @@ namespace JalmeNex
             q.hairRot = Quaternion.Slerp(q.hairRot, want, 1f - Mathf.Exp(-7f * dt));
             hair.rotation = q.hairRot;
 
-            Vector3 mj = b[0].position;
+            Vector3 mj = b[Rig.Hips].position;
             if (q.shadowBlob != null)
             {
                 q.shadowBlob.position = new Vector3(mj.x, o.y + 0.015f, mj.z);

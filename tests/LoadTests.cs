@@ -8,7 +8,7 @@ using Xunit;
 
 namespace JalmeNex.Tests
 {
-    // Job 1: the mod loads as BepInEx loads it.
+    // The mod loads as BepInEx loads it.
     public class LoadTests
     {
         private static string Cfg(string root)

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace JalmeNex.Tests
 {
-    // Job 5: Michael Jackson the stalker, spawned the game's way in the stand-in game.
+    // Michael Jackson the stalker, spawned the game's way in the stand-in game.
     public class MichaelTests
     {
         private static GameScene Start(string config = "")

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace JalmeNex.Tests
 {
-    // Job 9: network messages keep clients in step. A client is a second peer in this process with
+    // Network messages keep clients in step. A client is a second peer in this process with
     // its own copy of each Michael, as a real client instantiates it.
     public class NetTests
     {

@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 
 namespace JalmeNex.Tests
 {
-    // Jobs 7, 8 and 11: the two stage shows and the taken player; then the rules they rest on.
+    // The two stage shows and the taken player; then the rules they rest on.
     public class ShowTests
     {
         private const string Logged = "[Debug]\nLogStates = true\n";

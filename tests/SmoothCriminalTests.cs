@@ -11,7 +11,7 @@ using Xunit;
 
 namespace JalmeNex.Tests
 {
-    // Job 6: the Smooth Criminal, spawned the game's way in the stand-in game.
+    // The Smooth Criminal, spawned the game's way in the stand-in game.
     public class SmoothCriminalTests
     {
         private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace JalmeNex.Tests
 {
-    // Job 2: the user's sound files are found, sorted by their names and folders, and loaded.
+    // The user's sound files are found, sorted by their names and folders, and loaded.
     public class SoundTests
     {
         // A mono 16-bit WAV of a quiet tone.

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace JalmeNex.Tests
 {
-    // Jobs 3 and 4: the enemies are built and registered when the game's network starts, and get
+    // The enemies are built and registered when the game's network starts, and get
     // spawn weights on every moon.
     public class SpawnTests
     {
