@@ -268,18 +268,18 @@ namespace JalmeNex
             // silently override the new defaults made here. Each listed change
             // is applied exactly once; a value the user has set since then is
             // left alone.
-            ConfigEntry<int> configFor240 = Config.Bind("Debug", "ConfigVersion", 0,
+            ConfigEntry<int> configVersion = Config.Bind("Debug", "ConfigVersion", 0,
                 "Used by the mod to update old default values once after an update. Leave it alone.");
             // Each old default is replaced only when the stored value still equals the old default
             // exactly, so a value the user typed is kept. The version is then raised to 240, so
             // this runs at most once per config file. Future migrations should add a new threshold
             // rather than edit these lines.
-            if (configFor240.Value < 240)
+            if (configVersion.Value < 240)
             {
                 if (ScStealDamage.Value == 15) ScStealDamage.Value = 20;
                 if (ScRevengeDamage.Value == 40) ScRevengeDamage.Value = 45;
                 if (ScSpinDamage.Value == 20) ScSpinDamage.Value = 25;
-                configFor240.Value = 240;
+                configVersion.Value = 240;
             }
 
             try
@@ -418,7 +418,7 @@ namespace JalmeNex
 
             // Only the first moon where the followed monster is found supplies the daily curve.
             // This assumes the curve is the same on every moon.
-            EnemyType ref_ = null;          // the followed monster, for its daily curve
+            EnemyType followed = null;          // the followed monster, for its daily curve
             int created = 0;
             StringBuilder table = new StringBuilder();
 
@@ -452,7 +452,7 @@ namespace JalmeNex
                 int weight = useFollow
                     ? (target != null ? Mathf.Clamp(Mathf.RoundToInt(target.rarity * mult), 0, 9999) : fallback)
                     : fixedWeight;
-                if (target != null && ref_ == null) ref_ = target.enemyType;
+                if (target != null && followed == null) followed = target.enemyType;
 
                 // The Smooth Criminal gets the same weight as him.
                 int scWeight = (MJAssets.ScType != null && ScEnabled.Value) ? weight : 0;
@@ -498,11 +498,11 @@ namespace JalmeNex
             // Daily behaviour: copied from the followed monster when there is one (its curve is
             // the same on every moon), otherwise the flat curve captured from his own asset.
             if (flatCurve == null) flatCurve = MJAssets.Type.probabilityCurve;
-            bool copiedCurve = useFollow && FollowTimeOfDay.Value && ref_ != null
-                               && ref_.probabilityCurve != null && ref_.probabilityCurve.length > 0;
+            bool copiedCurve = useFollow && FollowTimeOfDay.Value && followed != null
+                               && followed.probabilityCurve != null && followed.probabilityCurve.length > 0;
             // The followed monster's curve object is shared by reference, not cloned. Changes made
             // to one therefore show up in the other.
-            MJAssets.Type.probabilityCurve = copiedCurve ? ref_.probabilityCurve : flatCurve;
+            MJAssets.Type.probabilityCurve = copiedCurve ? followed.probabilityCurve : flatCurve;
 
             if (MJAssets.ScType != null)
             {
@@ -514,7 +514,7 @@ namespace JalmeNex
             }
 
             if (created > 0) Log.LogInfo("Added as an inside enemy on " + created + " moons.");
-            if (useFollow && ref_ == null)
+            if (useFollow && followed == null)
                 Log.LogWarning("FollowEnemy '" + follow + "' was not found on any moon; using FallbackRarity (" + fallback + ") everywhere.");
 
             string tableStr = table.ToString();
@@ -524,24 +524,24 @@ namespace JalmeNex
             {
                 lastSpawnTable = tableStr;
                 Log.LogInfo("Spawn weight per moon for each of the two Michaels (weight of the moon's total, and each one's share of inside spawns)"
-                    + (useFollow && ref_ != null ? ", following '" + ref_.enemyName + "' x" + mult.ToString("0.##") : "")
+                    + (useFollow && followed != null ? ", following '" + followed.enemyName + "' x" + mult.ToString("0.##") : "")
                     + ":" + tableStr);
             }
         }
 
         internal class Runner : MonoBehaviour
         {
-            Key key, showKey, scKey, scShowKey;
+            Key spawnKey, showKey, scSpawnKey, scShowKey;
             void Start()
             {
                 // An unknown key name leaves the field at its default, which is Key.None because
                 // that is 0. So "None" or a typo simply turns that key off.
-                try { Key k; if (Enum.TryParse<Key>(Plugin.SpawnKey.Value.Trim(), true, out k)) key = k; }
-                catch (Exception) { key = Key.None; }
+                try { Key k; if (Enum.TryParse<Key>(Plugin.SpawnKey.Value.Trim(), true, out k)) spawnKey = k; }
+                catch (Exception) { spawnKey = Key.None; }
                 try { Key k; if (Enum.TryParse<Key>(Plugin.ShowKey.Value.Trim(), true, out k)) showKey = k; }
                 catch (Exception) { showKey = Key.None; }
-                try { Key k; if (Enum.TryParse<Key>(Plugin.ScSpawnKey.Value.Trim(), true, out k)) scKey = k; }
-                catch (Exception) { scKey = Key.None; }
+                try { Key k; if (Enum.TryParse<Key>(Plugin.ScSpawnKey.Value.Trim(), true, out k)) scSpawnKey = k; }
+                catch (Exception) { scSpawnKey = Key.None; }
                 try { Key k; if (Enum.TryParse<Key>(Plugin.ScShowKey.Value.Trim(), true, out k)) scShowKey = k; }
                 catch (Exception) { scShowKey = Key.None; }
                 StartCoroutine(LoadSounds());
@@ -572,21 +572,21 @@ namespace JalmeNex
                 // The setting is read every frame, so it can be changed while the game runs. The
                 // key bindings themselves are read only in Start.
                 if (!Plugin.DebugKeys.Value) return;
-                if (key == Key.None && showKey == Key.None && scKey == Key.None && scShowKey == Key.None) return;
+                if (spawnKey == Key.None && showKey == Key.None && scSpawnKey == Key.None && scShowKey == Key.None) return;
                 Keyboard kb = Keyboard.current;
                 if (kb == null) return;
-                if (key != Key.None)
+                if (spawnKey != Key.None)
                 {
                     bool pressed;
                     // A key the keyboard cannot index is switched off for the rest of the session.
                     // The early return also skips the other keys for this one frame.
-                    try { pressed = kb[key].wasPressedThisFrame; } catch (Exception) { key = Key.None; return; }
+                    try { pressed = kb[spawnKey].wasPressedThisFrame; } catch (Exception) { spawnKey = Key.None; return; }
                     if (pressed) DebugSpawn(MJAssets.Type, "He");
                 }
-                if (scKey != Key.None)
+                if (scSpawnKey != Key.None)
                 {
                     bool pressed;
-                    try { pressed = kb[scKey].wasPressedThisFrame; } catch (Exception) { scKey = Key.None; return; }
+                    try { pressed = kb[scSpawnKey].wasPressedThisFrame; } catch (Exception) { scSpawnKey = Key.None; return; }
                     if (pressed) DebugSpawn(MJAssets.ScType, "The Smooth Criminal");
                 }
                 if (showKey != Key.None)
